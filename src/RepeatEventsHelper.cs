@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Office.Interop.Outlook;
+
+namespace GaldeBex
+{
+    class RepeatEventsHelper
+    {
+        private static int maxOccurences = 52;
+
+        /// <summary>
+        /// Throws ArgumentException for any type other than daily, weekly, monthly or MonthNth, so
+        /// calling RecurrencePatternIsValid first avoids the throw.
+        /// </summary>
+        public static List<System.DateTime> GetRecurranceDates(RecurrencePattern pattern)
+        {
+            List<System.DateTime> recurrenceDates=null;
+            
+            switch (pattern.RecurrenceType)
+            {
+                case OlRecurrenceType.olRecursDaily: //Daily
+                    recurrenceDates = GetDailyRecurrence(pattern);
+                    break;
+                case OlRecurrenceType.olRecursWeekly: //Weekly
+                    recurrenceDates = GetWeeklyRecurrence(pattern);
+                    break;
+                case OlRecurrenceType.olRecursMonthly: //Monthly
+                    recurrenceDates = GetMonthlyRecurrence(pattern);
+                    break;
+                case OlRecurrenceType.olRecursMonthNth: // MonthNth
+                    recurrenceDates = GetMonthlyNthRecurrence(pattern);
+                    break;
+                default:
+                    throw new ArgumentException("Unsupported operation: Cannot accept booking more than 52 weeks apart");
+            }
+
+            return recurrenceDates;
+        }
+
+        /// <summary>
+        /// Returns false with a reason in feedback; the limits are 52 occurrences for daily and
+        /// weekly and 12 for monthly.
+        /// </summary>
+        public static Boolean RecurrencePatternIsValid(RecurrencePattern pattern, out string feedback)
+        {
+            feedback = "Pattern OK";
+            // One occurrence or fewer is treated as not recurring and fails before the type is
+            // checked.
+            if (pattern.Occurrences <= 1)
+            {
+                feedback = "RecurrencePattern is not recurring";
+                return false;
+            }
+
+            Boolean flag = true;
+            switch (pattern.RecurrenceType)
+            {
+                case OlRecurrenceType.olRecursDaily: //Daily
+                    if (pattern.Occurrences > maxOccurences)
+                    {
+                        feedback = "error olRecursDaily";
+                        flag = false;
+                    }
+                    break;
+                case OlRecurrenceType.olRecursWeekly: //Weekly
+                    if (pattern.Occurrences > maxOccurences)
+                    {
+                        feedback = "error olRecursWeekly";
+                        flag = false;
+                    }
+                    break;
+                case OlRecurrenceType.olRecursMonthly: //Monthly
+                    // lets limit Monthly schedule to a year, for now.. that should enough.
+                    if (pattern.Occurrences > 12)
+                    {
+                        feedback = "error olRecursMonthly";
+                        flag = false;
+                    }
+                    break;
+                case OlRecurrenceType.olRecursMonthNth: // MonthNth
+                    // lets limit Monthly schedule to a year, for now.. that should enough.
+                    if (pattern.Interval*pattern.Occurrences > 12)
+                    {
+                        feedback = "error olRecursMonthNth";
+                        flag = false;
+                    }
+                    break;
+                default:
+                    feedback = "Unsupported operation: Cannot accept booking more than 52 weeks apart";
+                    flag = false;
+                    break;
+            }
+
+            return flag;
+        }
+
+        private static List<DateTime> GetDailyRecurrence(RecurrencePattern pattern)
+        {
+            var dates = new List<DateTime>(pattern.Occurrences);
+
+            // Seconds are dropped; only the date of PatternStartDate and the hour and minute of
+            // StartTime are kept.
+            var current = new DateTime(
+                pattern.PatternStartDate.Year,
+                pattern.PatternStartDate.Month,
+                pattern.PatternStartDate.Day,
+                pattern.StartTime.TimeOfDay.Hours, pattern.StartTime.TimeOfDay.Minutes, 0);
+
+            for (int i = 0; i < pattern.Occurrences; ++i)
+            {
+                // With Interval 0 or less nothing is added, so the list comes back empty rather
+                // than repeating one date forever.
+                if (pattern.Interval > 0)
+                {
+                    dates.Add(current);
+                    current = current.AddDays(pattern.Interval);
+                }
+            }
+
+            return dates;            
+        }
+
+        private static List<DateTime> GetWeeklyRecurrence(RecurrencePattern pattern)
+        {
+            var dates = new List<DateTime>();
+
+            var startingtDate = new DateTime(
+                pattern.PatternStartDate.Year,
+                pattern.PatternStartDate.Month,
+                pattern.PatternStartDate.Day,
+                pattern.StartTime.TimeOfDay.Hours, pattern.StartTime.TimeOfDay.Minutes, 0);
+
+            // i is advanced only when a day matches the mask, so each pass scans one 7-day window
+            // and stops as soon as Occurrences dates are collected.
+            for (int i = 0; i < pattern.Occurrences;)
+            {
+                // The scan starts on the pattern start date itself, not on the first day of its
+                // week.
+                var currentDate = startingtDate;
+                for (int j = 0; j < 7 && i < pattern.Occurrences; ++j)
+                {
+                    // DayOfWeek runs Sunday=0..Saturday=6, so 2^day gives the bit for that weekday
+                    // in DayOfWeekMask; e.g. Wednesday is 3, giving 8.
+                    int power = Convert.ToInt32(Math.Pow(2, (int)currentDate.DayOfWeek));
+                    if ((power & (int)pattern.DayOfWeekMask) == power)
+                    {
+                        dates.Add(currentDate);
+                        ++i;
+                    }
+                    currentDate = currentDate.AddDays(1);
+                }
+                // Windows start Interval weeks apart; with Interval 2, a start of the 1st scans
+                // the 1st-7th, then the 15th-21st.
+                startingtDate = startingtDate.AddDays(7 * pattern.Interval);
+            }
+
+            return dates;
+        }
+
+        private static List<DateTime> GetMonthlyRecurrence(RecurrencePattern pattern)
+        {
+            var dates = new List<DateTime>(pattern.Occurrences);
+
+            var current = new DateTime(
+                pattern.PatternStartDate.Year,
+                pattern.PatternStartDate.Month,
+                pattern.PatternStartDate.Day,
+                pattern.StartTime.TimeOfDay.Hours, pattern.StartTime.TimeOfDay.Minutes, 0);
+            
+            for (int i = 0; i < pattern.Occurrences; ++i)
+            {
+                if (pattern.Interval > 0)
+                {
+                    dates.Add(current);
+                    // AddMonths clamps to the last day of a shorter month, and the clamped day
+                    // carries forward; e.g. Jan 31 gives Feb 28 (or 29), then Mar 28.
+                    current = current.AddMonths(pattern.Interval);
+                }
+            }
+
+            return dates;            
+        }
+
+        private static List<DateTime> GetMonthlyNthRecurrence(RecurrencePattern pattern)
+        {
+            var dates = new List<DateTime>(pattern.Occurrences);
+
+            var current = new DateTime(
+                pattern.PatternStartDate.Year,
+                pattern.PatternStartDate.Month,
+                pattern.PatternStartDate.Day,
+                pattern.StartTime.TimeOfDay.Hours, pattern.StartTime.TimeOfDay.Minutes, 0);
+            
+            for (int i = 0; i < pattern.Occurrences; ++i)
+            {
+                // Steps by whole months from the start date, so the result repeats the same day of
+                // the month, not an nth weekday.
+                if (pattern.Interval > 0)
+                {
+                    dates.Add(current);
+                    current = current.AddMonths(pattern.Interval);
+                }
+            }
+
+            return dates;            
+        }
+    }
+}
