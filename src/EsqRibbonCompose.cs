@@ -147,6 +147,53 @@ namespace GaldeBex
 
         #region Load
 
+        private void EsqRibbonCompose_Load(object sender, RibbonUIEventArgs e)
+        {
+            try
+            {
+                Inspector inspector = this.Context as Inspector;
+                if (inspector == null || !(inspector.CurrentItem is MailItem))
+                {
+                    return;
+                }
+                _currentMailItem = (MailItem)inspector.CurrentItem;
+                // The billable controls stay hidden until Billable is ticked.
+                txtDuration.Visible = false;
+                btnStartStop.Visible = false;
+                lblDuration.Visible = false;
+
+                CheckMatterInfo();
+                PopulateMatterList();
+                PopulateTemplateList();
+                if (_selectedMatterGuid != null && _selectedMatterGuid.Length > 0)
+                {
+                    if (string.IsNullOrEmpty(_selectedMatterLabel))
+                    {
+                        GetMatterLabelFromESQ(_selectedMatterGuid);
+                    }
+                    else
+                    {
+                        cmbMatter.Text = _selectedMatterLabel;
+                    }
+                    btnInfo.Enabled = true;
+                    cbTemplateList.Visible = ThisAddIn.GetTemplateList().Count > 0;
+                }
+                else
+                {
+                    btnInfo.Enabled = false;
+                }
+                ThisAddIn.thisApp.ItemSend += new ApplicationEvents_11_ItemSendEventHandler(Application_ItemSend);
+            }
+            catch
+            {
+            }
+        }
+
+        private void EsqRibbonCompose_Close(object sender, EventArgs e)
+        {
+            ThisAddIn.thisApp.ItemSend -= new ApplicationEvents_11_ItemSendEventHandler(Application_ItemSend);
+        }
+
         private void PopulateMatterList()
         {
             // Both the lookup list and the drop-down are rebuilt from ThisAddIn.MatterList. Each

@@ -183,6 +183,53 @@ namespace GaldeBex
             }
         }
 
+        private void EsqRibbon_Load(object sender, RibbonUIEventArgs e)
+        {
+            try
+            {
+                Outlook.Inspector inspector = this.Context as Outlook.Inspector;
+                if (inspector == null || !(inspector.CurrentItem is MailItem))
+                {
+                    return;
+                }
+                _currentMailItem = (MailItem)inspector.CurrentItem;
+                _origFolder = _currentMailItem.Parent as MAPIFolder;
+                _isReading = true;
+                // Replies and forwards carry the matter of the mail they answer.
+                ((ItemEvents_10_Event)_currentMailItem).Reply += new ItemEvents_10_ReplyEventHandler(EsqRibbonRead_Reply);
+                ((ItemEvents_10_Event)_currentMailItem).ReplyAll += new ItemEvents_10_ReplyAllEventHandler(EsqRibbonRead_ReplyAll);
+                ((ItemEvents_10_Event)_currentMailItem).Forward += new ItemEvents_10_ForwardEventHandler(EsqRibbonRead_Forward);
+                ThisAddIn.ActiveMailItemList.Add(_currentMailItem);
+
+                CheckMatterInfo();
+                PopulateMatterList();
+                if (_selectedMatterGuid != null && _selectedMatterGuid.Length > 0)
+                {
+                    // A linked mail shows its matter and offers Unlink.
+                    if (string.IsNullOrEmpty(_selectedMatterLabel))
+                    {
+                        GetMatterLabelFromESQ(_selectedMatterGuid);
+                    }
+                    else
+                    {
+                        cmbMatter.Text = _selectedMatterLabel;
+                    }
+                    cmbMatter.Enabled = false;
+                    btnLink.Label = "Unlink";
+                    btnLink.Image = Properties.Resources.link_delete;
+                    btnInfo.Enabled = true;
+                }
+                else
+                {
+                    btnLink.Enabled = false;
+                    btnInfo.Enabled = false;
+                }
+            }
+            catch
+            {
+            }
+        }
+
         public static void RemoveEventHandler()
         {
             foreach (MailItem item in ThisAddIn.ActiveMailItemList)

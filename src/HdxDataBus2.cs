@@ -111,7 +111,8 @@ namespace GaldeBex
         /// Posts the query synchronously and parses the reply only when a callback is given. A
         /// limit of zero or less becomes 5, and only "R" queries send it.
         /// </summary>
-        public void SendQuery(string srvcName, string fnc, string qry, string guidColumn, ResponseHandler callback, bool debug, int limit)
+        public void SendQuery(string srvcName, string fnc, string qry, string guidColumn, ResponseHandler callback, bool debug,
+            int limit = 0)
         {
             if (limit <= 0)
             {

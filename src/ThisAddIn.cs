@@ -41,6 +41,10 @@ namespace GaldeBex
         private static Hashtable _folderInfoList = new Hashtable();
         private static Hashtable _eventTypeList = new Hashtable();
         private static Hashtable _templateList = new Hashtable();
+        /// <summary>
+        /// Maps a sender's email to the LinkElement of the matter last linked.
+        /// </summary>
+        private static Hashtable _linkInfoList = new Hashtable();
         public static int InitialAppointmentCount = 0;
         public static int InitialMyContactsCount = 0;
         public static int InitialAllContactsCount = 0;
@@ -1011,12 +1015,44 @@ namespace GaldeBex
          */
         public static void AddUpdateLinkInfo(string email, string matterGuid, string matterLabel)
         {
+            // The newest link of a sender replaces the one before.
+            _linkInfoList[email] = new LinkElement(email, matterGuid, matterLabel, DateTime.Now.ToString());
         }
 
         #endregion
 
+        /// <summary>
+        /// Save the links to the LinkHistory section of app.config, keeping the saved links of
+        /// other senders.
+        /// </summary>
         private void SaveLinkInfo()
         {
+            try
+            {
+                Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                LinkHistorySettings linkHistorySettings = new LinkHistorySettings();
+                LinkHistorySettings savedSettings = config.GetSection("LinkHistory") as LinkHistorySettings;
+                if (savedSettings != null)
+                {
+                    foreach (LinkElement link in savedSettings.LinkItems)
+                    {
+                        if (!_linkInfoList.ContainsKey(link.Email))
+                        {
+                            linkHistorySettings.LinkItems.Add(new LinkElement(link.Email, link.MatterGuid, link.MatterLabel, link.LastLinked));
+                        }
+                    }
+                }
+                foreach (LinkElement link in _linkInfoList.Values)
+                {
+                    linkHistorySettings.LinkItems.Add(link);
+                }
+                config.Sections.Remove("LinkHistory");
+                config.Sections.Add("LinkHistory", linkHistorySettings);
+                config.Save();
+            }
+            catch (System.Exception)
+            {
+            }
         }
 
         /// <summary>
