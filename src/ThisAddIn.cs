@@ -1022,32 +1022,36 @@ namespace GaldeBex
         #endregion
 
         /// <summary>
-        /// Save the links to the LinkHistory section of app.config, keeping the saved links of
-        /// other senders.
+        /// Save the links to the LinkHistory section of app.config; an entry for the same email
+        /// is updated, so the saved links of other senders stay.
         /// </summary>
         private void SaveLinkInfo()
         {
             try
             {
                 Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                LinkHistorySettings linkHistorySettings = new LinkHistorySettings();
-                LinkHistorySettings savedSettings = config.GetSection("LinkHistory") as LinkHistorySettings;
-                if (savedSettings != null)
-                {
-                    foreach (LinkElement link in savedSettings.LinkItems)
-                    {
-                        if (!_linkInfoList.ContainsKey(link.Email))
-                        {
-                            linkHistorySettings.LinkItems.Add(new LinkElement(link.Email, link.MatterGuid, link.MatterLabel, link.LastLinked));
-                        }
-                    }
-                }
+                LinkInfoCollection savedLinks = ((LinkHistorySettings)config.GetSection("LinkHistory")).LinkItems;
                 foreach (LinkElement link in _linkInfoList.Values)
                 {
-                    linkHistorySettings.LinkItems.Add(link);
+                    LinkElement savedLink = null;
+                    foreach (LinkElement element in savedLinks)
+                    {
+                        if (element.Email == link.Email)
+                        {
+                            savedLink = element;
+                        }
+                    }
+                    if (savedLink == null)
+                    {
+                        savedLinks.Add(link);
+                    }
+                    else
+                    {
+                        savedLink.MatterGuid = link.MatterGuid;
+                        savedLink.MatterLabel = link.MatterLabel;
+                        savedLink.LastLinked = link.LastLinked;
+                    }
                 }
-                config.Sections.Remove("LinkHistory");
-                config.Sections.Add("LinkHistory", linkHistorySettings);
                 config.Save();
             }
             catch (System.Exception)

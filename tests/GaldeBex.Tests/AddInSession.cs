@@ -90,12 +90,14 @@ namespace GaldeBex.Tests
 
         /// <summary>
         /// Mono's ConfigurationManager keeps the file it read first (RefreshSection does not read
-        /// it again as .NET does), so its copy is dropped.
+        /// it again as .NET does), and System.Web, once used, puts in a configuration system that
+        /// does not read a test assembly's file; a fresh client one reads the file again.
         /// </summary>
         public static void Reload()
         {
-            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            system.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(system, null);
+            System.Web.HttpUtility.UrlEncode("a b");
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null,
+                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
         }
 
         public static string Setting(string name)
