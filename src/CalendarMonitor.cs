@@ -238,7 +238,7 @@ namespace GaldeBex
                         }
                         else
                         {
-                            EsqCalendarRibbon.DeleteEvent(eventGuid, repeatForward);
+                            EsqCalendarRibbon.DeleteEvent(eventGuid, repeatReverse);
                         }
                     }
                 }
