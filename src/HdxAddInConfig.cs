@@ -129,6 +129,7 @@ namespace GaldeBex
         {
             HdxConnectionParams.HdxURL = ServerURL;
             HdxConnectionParams.HdxProfileId = UserName;
+            // Setting the site id builds the IID sent with each request.
             HdxConnectionParams.HdxSiteID = HdxConnectionParams.HdxSiteID;
             StaffGUID = null;
 
