@@ -18,6 +18,8 @@ namespace OutlookHost
         [STAThread]
         static void Main()
         {
+            // As on .NET Framework, any number of connections to a loopback host (Mono allows 2).
+            System.Net.ServicePointManager.DefaultConnectionLimit = int.MaxValue;
             Outlook.Application outlook = new Outlook.Application();
             GaldeBex.ThisAddIn addIn = new GaldeBex.ThisAddIn(new Factory(outlook), null);
             addIn.RunStartup();

@@ -41,6 +41,10 @@ namespace GaldeBex.Tests
             }
             Server.Licence = "1";
             Server.Start(0);
+            // .NET Framework lets a process open any number of connections to a loopback host
+            // (ServicePoint.LoopbackConnectionLimit); Mono allows 2 and holds each until its
+            // response is disposed, so a query sent from inside a reply's callback would wait forever.
+            System.Net.ServicePointManager.FindServicePoint(new Uri(Server.Url)).ConnectionLimit = int.MaxValue;
             Server.Execute(File.ReadAllText(Path.Combine(Root, "stubs/HdxServer/seed.sql")));
 
             string configFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
@@ -226,6 +230,18 @@ namespace GaldeBex.Tests
                 Thread.Sleep(20);
             }
             return until();
+        }
+
+        /// <summary>
+        /// One run of the periodic synchronisation. SyncTask's timer ticks every
+        /// DownloadAppointmentCycle minutes, too long for a test, so its Tick handler is invoked
+        /// once as the timer would; then the loop runs until the sync window has hidden itself.
+        /// </summary>
+        public bool SyncTick()
+        {
+            Form task = (Form)typeof(ThisAddIn).GetField("_syncTask", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            task.GetType().GetMethod("timerSync_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(task, new object[] { task, EventArgs.Empty });
+            return task.Visible && Pump(() => !task.Visible, 20000);
         }
 
         public static T Find<T>(Form form, string name) where T : Control
