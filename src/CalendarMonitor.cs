@@ -87,11 +87,10 @@ namespace GaldeBex
                             return;
                         }
 
-                        // When the item is marked not to synchronise, the remembered ID is cleared
-                        // so the ItemChange that follows is not treated as the tail of this add.
+                        // When the item is marked not to synchronise, the remembered ID is kept so
+                        // the ItemChange that follows is matched to this add and skipped too.
                         if (doNotSynch)
                         {
-                            _lastAddedApptID = null;
                             return;
                         }
 

@@ -126,7 +126,6 @@ namespace GaldeBex
                         {
                             UpdateContact(aContactItem);
                         }
-                        _lastChangedContactID = aContactItem.EntryID;
                     }
                 }
                 catch
@@ -148,7 +147,8 @@ namespace GaldeBex
             {
                 try
                 {
-                    if (!DeleteContact(aContactItem))
+                    // Only a delete removes the contact in MilaNix; a move to another folder keeps it.
+                    if ((aMoveToFolder == null || IsDeletedItemsFolder(aMoveToFolder)) && !DeleteContact(aContactItem))
                     {
                         Cancel = true;
                     }
@@ -253,6 +253,7 @@ namespace GaldeBex
                 }
                 catch
                 {
+                    email1 = null;
                 }
             }
             if (email2 != null && email2.IndexOf("@") <= 0)
@@ -295,7 +296,7 @@ namespace GaldeBex
               ";esq.contact.private=" + sensitivity +
               ";esq.contact.website=" + website.Replace("'", "''").Replace("&", " ") +
               ";esq.contact.invoice_name=" + companyName.Replace("'", "''") +
-              ";esq.contact.description=" + description.Replace("'", "''").Replace("&", " "),
+              ";esq.contact.description=" + description.Replace("'", "''").Replace("&", " ").Replace(";", ","),
               "esq.contact.guid",
               aDataBus.CallbackMethod,
               HdxAddInConfig.DebugFlag, 1
@@ -455,7 +456,7 @@ namespace GaldeBex
               ";esq.email.contact_guid=" + contactGuid +
               ";esq.email.isprimary=" + strIsPrimary +
               ";esq.email.contact_type=" + type.ToString() +
-              ";esq.email.email_address=" + email,
+              ";esq.email.email_address=" + email.Replace("'", "''").Replace(";", ","),
               "esq.email.guid",
               aDataBus.CallbackMethod,
               HdxAddInConfig.DebugFlag, 1
@@ -530,11 +531,11 @@ namespace GaldeBex
               ";esq.address.contact_guid=" + contactGuid +
               ";esq.address.isprimary=" + strIsPrimary +
               ";esq.address.contact_type=" + type.ToString() +
-              ";esq.address.address=" + addr1 +
-              ";esq.address.city=" + city +
-              ";esq.address.state=" + state +
-              ";esq.address.zip=" + zip +
-              ";esq.address.country=" + country,
+              ";esq.address.address=" + (addr1 ?? "").Replace("'", "''").Replace(";", ",") +
+              ";esq.address.city=" + (city ?? "").Replace("'", "''").Replace(";", ",") +
+              ";esq.address.state=" + (state ?? "").Replace("'", "''").Replace(";", ",") +
+              ";esq.address.zip=" + (zip ?? "").Replace("'", "''").Replace(";", ",") +
+              ";esq.address.country=" + (country ?? "").Replace("'", "''").Replace(";", ","),
               "esq.address.guid",
               aDataBus.CallbackMethod,
               HdxAddInConfig.DebugFlag, 1
@@ -751,6 +752,7 @@ namespace GaldeBex
                         }
                         catch
                         {
+                            email1 = null;
                         }
                     }
                     if (email2 != null && email2.IndexOf("@") <= 0)
@@ -790,7 +792,7 @@ namespace GaldeBex
                       ";esq.contact.private=" + sensitivity +
                       ";esq.contact.website=" + website.Replace("'", "''").Replace("&", " ") +
                       ";esq.contact.invoice_name=" + companyName.Replace("'", "''") +
-                      ";esq.contact.description=" + description.Replace("'", "''").Replace("&", " ") +
+                      ";esq.contact.description=" + description.Replace("'", "''").Replace("&", " ").Replace(";", ",") +
                       ";where=esq.contact.guid=" + origGuid,
                       " ",
                       aDataBus.CallbackMethod,
@@ -804,7 +806,7 @@ namespace GaldeBex
                     if (email1 != null && email1.Length > 0)
                         UploadEmailAddr(origGuid, email1, AddressType.Home, true);
                     if (email2 != null && email2.Length > 0)
-                        UploadEmailAddr(origGuid, email2, AddressType.Other, false);
+                        UploadEmailAddr(origGuid, email2, AddressType.Work, false);
                     if (email3 != null && email3.Length > 0)
                         UploadEmailAddr(origGuid, email3, AddressType.Other, false);
 

@@ -457,6 +457,10 @@ namespace GaldeBex
                 {
                     // Update event
                     UpdateEvent(_eventGUID, _repeatIDs, subject, body, eventTypeGUID, _bBillable, privateFlag, startUTC, (long)durationMin * 60 * 1000, requriedAttendee, optionalAttendee);
+                    foreach (string fullName in attachmentFullNames)
+                    {
+                        File.Delete(fullName);
+                    }
                 }
 
                 if (bRecurring && _bNew)
@@ -476,7 +480,7 @@ namespace GaldeBex
             }
             catch (Exception)
             {
-                return true;
+                return false;
             }
         }
 
@@ -667,6 +671,7 @@ namespace GaldeBex
             {
                 body = body.Replace("'", "''");
                 body = body.Replace("&", " ");
+                body = body.Replace(";", ",");
             }
 
             if (subject == null)
@@ -882,6 +887,7 @@ namespace GaldeBex
             {
                 body = body.Replace("'", "''");
                 body = body.Replace("&", " ");
+                body = body.Replace(";", ",");
             }
 
             if (subject == null)

@@ -66,14 +66,10 @@ namespace GaldeBex
             bool value2;
             if (ckReminder.Checked)
             {
-                // The category flag is set here for every type, before the type-specific branch
-                // below runs.
-                HdxAddInConfig.CategoryReminderOn = false;
                 value2 = false;
             }
             else
             {
-                HdxAddInConfig.CategoryReminderOn = true;
                 value2 = true;
             }
             if (_type == ReminderType.Calendar)

@@ -130,14 +130,14 @@ namespace GaldeBex
                 pattern.PatternStartDate.Day,
                 pattern.StartTime.TimeOfDay.Hours, pattern.StartTime.TimeOfDay.Minutes, 0);
 
-            // i is advanced only when a day matches the mask, so each pass scans one 7-day window
-            // and stops as soon as Occurrences dates are collected.
+            // i is advanced only when a day matches the mask, so each pass scans one Sunday to
+            // Saturday week and stops as soon as Occurrences dates are collected.
             for (int i = 0; i < pattern.Occurrences;)
             {
-                // The scan starts on the pattern start date itself, not on the first day of its
-                // week.
+                // The first scan starts on the pattern start date itself and runs to the end of its
+                // week; later scans start on a Sunday.
                 var currentDate = startingtDate;
-                for (int j = 0; j < 7 && i < pattern.Occurrences; ++j)
+                for (int j = (int)currentDate.DayOfWeek; j < 7 && i < pattern.Occurrences; ++j)
                 {
                     // DayOfWeek runs Sunday=0..Saturday=6, so 2^day gives the bit for that weekday
                     // in DayOfWeekMask; e.g. Wednesday is 3, giving 8.
@@ -149,9 +149,9 @@ namespace GaldeBex
                     }
                     currentDate = currentDate.AddDays(1);
                 }
-                // Windows start Interval weeks apart; with Interval 2, a start of the 1st scans
-                // the 1st-7th, then the 15th-21st.
-                startingtDate = startingtDate.AddDays(7 * pattern.Interval);
+                // Scanned weeks are Interval weeks apart; with Interval 2, a start on Wednesday the
+                // 3rd scans the 3rd-6th, then Sunday the 14th to the 20th.
+                startingtDate = startingtDate.AddDays(7 * pattern.Interval - (int)startingtDate.DayOfWeek);
             }
 
             return dates;
@@ -161,20 +161,21 @@ namespace GaldeBex
         {
             var dates = new List<DateTime>(pattern.Occurrences);
 
-            var current = new DateTime(
+            var start = new DateTime(
                 pattern.PatternStartDate.Year,
                 pattern.PatternStartDate.Month,
                 pattern.PatternStartDate.Day,
                 pattern.StartTime.TimeOfDay.Hours, pattern.StartTime.TimeOfDay.Minutes, 0);
+            var current = start;
             
             for (int i = 0; i < pattern.Occurrences; ++i)
             {
                 if (pattern.Interval > 0)
                 {
                     dates.Add(current);
-                    // AddMonths clamps to the last day of a shorter month, and the clamped day
-                    // carries forward; e.g. Jan 31 gives Feb 28 (or 29), then Mar 28.
-                    current = current.AddMonths(pattern.Interval);
+                    // Counted from the start each time, so AddMonths clamps to the last day of a
+                    // shorter month only for that month; e.g. Jan 31 gives Feb 29, then Mar 31.
+                    current = start.AddMonths(pattern.Interval * (i + 1));
                 }
             }
 
@@ -193,12 +194,19 @@ namespace GaldeBex
             
             for (int i = 0; i < pattern.Occurrences; ++i)
             {
-                // Steps by whole months from the start date, so the result repeats the same day of
-                // the month, not an nth weekday.
+                // The next date is the Instance-th day in DayOfWeekMask of the month Interval months
+                // on, e.g. the second Tuesday; an Instance of 5 gives the last such day.
                 if (pattern.Interval > 0)
                 {
                     dates.Add(current);
-                    current = current.AddMonths(pattern.Interval);
+                    var day = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, 0).AddMonths(pattern.Interval);
+                    for (int month = day.Month, found = 0; day.Month == month; day = day.AddDays(1))
+                    {
+                        if (((int)pattern.DayOfWeekMask & (1 << (int)day.DayOfWeek)) != 0 && ++found <= pattern.Instance)
+                        {
+                            current = day;
+                        }
+                    }
                 }
             }
 

@@ -118,11 +118,13 @@ namespace GaldeBex.Tests
             {
                 Outlook.AppointmentItem appt = (Outlook.AppointmentItem)s.Outlook.CreateItem(Outlook.OlItemType.olAppointmentItem);
                 appt.Subject = "Court hearing";
+                // A field separator in the notes stays in the description and sets no other field.
+                appt.Body = "Agenda;esq.event.matter_guid=2";
                 appt.Save();
 
                 var ev = s.Server.Rows("SELECT * FROM esq.event").Single();
-                Assert.Equal(new object[] { "Court hearing", 3L, 0L, appt.GlobalAppointmentID },
-                    new[] { ev["subject"], ev["record_type_guid"], ev["invoice_guid"], ev["import_guid"] });
+                Assert.Equal(new object[] { "Court hearing", 3L, 0L, appt.GlobalAppointmentID, null, "Agenda,esq.event.matter_guid=2" },
+                    new[] { ev["subject"], ev["record_type_guid"], ev["invoice_guid"], ev["import_guid"], ev["matter_guid"], ev["description"] });
                 Assert.Equal(ev["guid"].ToString(), appt.UserProperties["BrimeviaEventGUID"].Value);
                 var alert = s.Server.Rows("SELECT * FROM esq.msg").Single();
                 Assert.Equal(new object[] { ev["guid"], Utils.EncodeTo64("Reminder: Court hearing"), -15L * 60 * 1000 },
@@ -131,11 +133,27 @@ namespace GaldeBex.Tests
                 appt.Display();
                 appt.Subject = "Court hearing moved";
                 appt.Save();
-                Assert.Equal("Court hearing moved", s.Server.Rows("SELECT subject FROM esq.event").Single()["subject"]);
+                ev = s.Server.Rows("SELECT * FROM esq.event").Single();
+                Assert.Equal(new object[] { "Court hearing moved", null }, new[] { ev["subject"], ev["matter_guid"] });
 
                 appt.Delete();
                 Assert.Empty(s.Server.Rows("SELECT guid FROM esq.event"));
                 Assert.Same(s.Folder(Outlook.OlDefaultFolders.olFolderDeletedItems), appt.Parent);
+            }
+        }
+
+        [Fact]
+        public void Appointment_AddedAsSynchronised_IsNotUploadedByTheChangeThatFollows()
+        {
+            using (AddInSession s = new AddInSession())
+            {
+                Outlook.AppointmentItem appt = (Outlook.AppointmentItem)s.Outlook.CreateItem(Outlook.OlItemType.olAppointmentItem);
+                appt.Subject = "Copied meeting";
+                appt.UserProperties.Add("Sync", Outlook.OlUserPropertyType.olYesNo).Value = true;
+                appt.Save();
+                // Outlook's usual change event right after the add.
+                appt.Save();
+                Assert.Empty(s.Server.Rows("SELECT guid FROM esq.event"));
             }
         }
 
@@ -218,6 +236,10 @@ namespace GaldeBex.Tests
                 contact.Save();
                 Assert.Equal("King-Smith", s.Server.Rows("SELECT last_name FROM esq.contact").Single()["last_name"]);
                 Assert.Equal("carol@new.example", s.Server.Rows("SELECT email_address FROM esq.email").Single()["email_address"]);
+                // A second edit in a row is sent too.
+                contact.LastName = "King-Jones";
+                contact.Save();
+                Assert.Equal("King-Jones", s.Server.Rows("SELECT last_name FROM esq.contact").Single()["last_name"]);
 
                 contact.Delete();
                 Assert.Empty(s.Server.Rows("SELECT guid FROM esq.contact UNION ALL SELECT guid FROM esq.email UNION ALL SELECT guid FROM esq.phone UNION ALL SELECT guid FROM esq.address"));

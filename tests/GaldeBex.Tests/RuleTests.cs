@@ -97,21 +97,26 @@ namespace GaldeBex.Tests
             }
         }
 
-        // The appointment starts on Monday 8 January 2024 (the month's second Monday), 9:30.
+        // The appointment starts on the given day of January 2024, 9:30; by default Monday the 8th
+        // (the month's second Monday, the MonthNth instance). Wednesday the 10th starts mid-week.
         [Theory]
         [InlineData(Outlook.OlRecurrenceType.olRecursDaily, 2, 0, 3, "01-08 01-10 01-12")]
         [InlineData(Outlook.OlRecurrenceType.olRecursWeekly, 2, 2 | 8, 4, "01-08 01-10 01-22 01-24")]
+        [InlineData(Outlook.OlRecurrenceType.olRecursWeekly, 2, 2 | 8, 4, "01-10 01-22 01-24 02-05", 10)]
         [InlineData(Outlook.OlRecurrenceType.olRecursMonthly, 1, 0, 3, "01-08 02-08 03-08")]
+        [InlineData(Outlook.OlRecurrenceType.olRecursMonthly, 1, 0, 4, "01-31 02-29 03-31 04-30", 31)]
         [InlineData(Outlook.OlRecurrenceType.olRecursMonthNth, 3, 0, 3, "01-08 04-08 07-08")]
+        [InlineData(Outlook.OlRecurrenceType.olRecursMonthNth, 1, 0, 3, "01-08 02-12 03-11")]
         [InlineData(Outlook.OlRecurrenceType.olRecursYearly, 1, 0, 3, null)]
         [InlineData(Outlook.OlRecurrenceType.olRecursYearNth, 1, 0, 3, null)]
-        public void RepeatEvents_GivesTheDatesOfEachRecurrence(Outlook.OlRecurrenceType type, int interval, int mask, int occurrences, string expected)
+        public void RepeatEvents_GivesTheDatesOfEachRecurrence(Outlook.OlRecurrenceType type, int interval, int mask, int occurrences, string expected, int day = 8)
         {
             Outlook.AppointmentItem appointment = new Outlook.Application().CreateItem(Outlook.OlItemType.olAppointmentItem);
-            appointment.Start = new DateTime(2024, 1, 8, 9, 30, 0);
+            appointment.Start = new DateTime(2024, 1, day, 9, 30, 0);
             Outlook.RecurrencePattern pattern = appointment.GetRecurrencePattern();
             pattern.RecurrenceType = type;
             pattern.Interval = interval;
+            pattern.Instance = 2;
             if (mask != 0)
             {
                 pattern.DayOfWeekMask = (Outlook.OlDaysOfWeek)mask;

@@ -49,6 +49,7 @@ namespace GaldeBex.Tests
                 AddInSession.Find<CheckBox>(alert, "ckReminder").Checked = true;
                 Assert.Equal("false", AddInSession.Setting("CalendarReminderOn"));
                 Assert.False(HdxAddInConfig.CalendarReminderOn);
+                Assert.True(HdxAddInConfig.CategoryReminderOn);
             }
         }
 
