@@ -229,7 +229,7 @@ namespace GaldeBex
 	      // branches pass different totals, so the clamp must match the branch.
 	      if (HdxAddInConfig.DownloadContactType.ToUpper() == "OWN")
             {
-                if (endRow > ThisAddIn.InitialMyContactsCount)
+                if (endRow >= ThisAddIn.InitialMyContactsCount)
                 {
                     endRow = ThisAddIn.InitialMyContactsCount - 1;
                 }
@@ -238,7 +238,7 @@ namespace GaldeBex
             }
             else if (HdxAddInConfig.DownloadContactType.ToUpper() == "ALL")
             {
-                if (endRow > ThisAddIn.InitialAllContactsCount)
+                if (endRow >= ThisAddIn.InitialAllContactsCount)
                 {
                     endRow = ThisAddIn.InitialAllContactsCount - 1;
                 }
@@ -317,7 +317,10 @@ namespace GaldeBex
                     }
                 }
                 catch
-                { 
+                {
+                    // Reaches the contact try block in SyncWorker_SyncData, so the download is not
+                    // marked as synchronized.
+                    throw;
                 }
                 finally
                 {
@@ -744,7 +747,7 @@ namespace GaldeBex
 
             startRow = loopIdx * CACHESIZE;
             endRow = (loopIdx + 1) * CACHESIZE - 1;
-            if (endRow > ThisAddIn.InitialAppointmentCount)
+            if (endRow >= ThisAddIn.InitialAppointmentCount)
             {
                 endRow = ThisAddIn.InitialAppointmentCount - 1;
             }
@@ -875,6 +878,8 @@ namespace GaldeBex
                             // 70.
                             syncWorker.ReportProgress(System.Math.Min(100, (int)(((float)(i + 1) / (float)_totalAppt) * 100 * (1 - cPart) + cPart * 100)));
                         }
+                        else
+                            Marshal.ReleaseComObject(item);
                     }
                 }
                 }
@@ -960,20 +965,22 @@ namespace GaldeBex
                         if (HdxAddInConfig.DownloadContactType == "ALL")
                         {
                             this.downloadTotal = ThisAddIn.InitialAllContactsCount;
-                            // The loop below is inclusive, so it runs count/40 + 1 pages. With 95
+                            // The loop below is inclusive, so it runs (count-1)/40 + 1 pages. With 95
                             // contacts that is 2 + 1 = 3 pages: 0-39, 40-79 and 80-94.
-                            totalLoopCount = ThisAddIn.InitialAllContactsCount / CACHESIZE;
+                            totalLoopCount = (ThisAddIn.InitialAllContactsCount - 1) / CACHESIZE;
                         }
                         else if (HdxAddInConfig.DownloadContactType == "OWN")
                         {
                             this.downloadTotal = ThisAddIn.InitialMyContactsCount;
-                            totalLoopCount = ThisAddIn.InitialMyContactsCount / CACHESIZE;
+                            totalLoopCount = (ThisAddIn.InitialMyContactsCount - 1) / CACHESIZE;
                         }
                         for (int loopIdx = 0; loopIdx <= totalLoopCount; ++loopIdx)
                         {
-                            // The value is loopIdx*totalLoopCount over the total, in percent. With
-                            // 95 contacts and loopIdx 1 it is 1*2/95*100, which is 2.
-                            syncWorker.ReportProgress(System.Math.Min(100, (int)((float)(loopIdx * totalLoopCount) / (float)this.downloadTotal * 100)));
+                            if (syncWorker.CancellationPending)
+                                return;
+                            // The value is loopIdx*40 over the total, in percent. With 95
+                            // contacts and loopIdx 1 it is 1*40/95*100, which is 42.
+                            syncWorker.ReportProgress(System.Math.Min(100, (int)((float)(loopIdx * CACHESIZE) / (float)this.downloadTotal * 100)));
 
                             GetContacts(loopIdx);
                             //Busy wait until all data are received, otherwise the callback will never 
@@ -1018,7 +1025,7 @@ namespace GaldeBex
                                     // released right after its Save, and the cache is dropped
                                     // after the page.
                                     item.Save();
-                                    syncWorker.ReportProgress(System.Math.Min(100, (int)(((float)(loopIdx * totalLoopCount + i) / (float)this.downloadTotal) * 100)));
+                                    syncWorker.ReportProgress(System.Math.Min(100, (int)(((float)(loopIdx * CACHESIZE + i) / (float)this.downloadTotal) * 100)));
                                     Marshal.ReleaseComObject(item);
                                 }
                             }
@@ -1063,15 +1070,17 @@ namespace GaldeBex
                             System.Int64 startDtg = Utils.GetTimeInMilseconds(System.DateTime.Now.Subtract(ts));
 
                             int totalLoopCount = 0;
-                            totalLoopCount = ThisAddIn.InitialAppointmentCount / CACHESIZE;
+                            totalLoopCount = (ThisAddIn.InitialAppointmentCount - 1) / CACHESIZE;
 
                             for (int loopIdx = 0; loopIdx <= totalLoopCount; ++loopIdx)
                             {
-                                syncWorker.ReportProgress(System.Math.Min(100, (int)(((float)(loopIdx * totalLoopCount) / (float)ThisAddIn.InitialAppointmentCount) * 100)));
+                                if (syncWorker.CancellationPending)
+                                    return;
+                                syncWorker.ReportProgress(System.Math.Min(100, (int)(((float)(loopIdx * CACHESIZE) / (float)ThisAddIn.InitialAppointmentCount) * 100)));
                                 // cPart is the fraction of events assumed done before this page.
                                 // processGetAppointmentResp uses it to offset its per-row
                                 // progress.
-                                cPart = ((float)(loopIdx * totalLoopCount) / (float)ThisAddIn.InitialAppointmentCount);
+                                cPart = ((float)(loopIdx * CACHESIZE) / (float)ThisAddIn.InitialAppointmentCount);
                                 GetAppointments(loopIdx, startDtg);
 
                                 // === Manually perform garbage collection to avoid the overhead of garbage 
@@ -1103,6 +1112,8 @@ namespace GaldeBex
                     System.Threading.Thread.Sleep(1000);
                 }
 
+                if (syncWorker.CancellationPending)
+                    return;
                 if (_uploadApptCount > 0 || _uploadContactCount > 0)
                 {
                     // The UI labels must change on the UI thread. The else branch repeats
@@ -1142,6 +1153,8 @@ namespace GaldeBex
                         // Outlook collections are 1-based, so j runs from 1 to Count inclusive.
                         for (int j = 1; j <= _contactItems.Count; j++)
                         {
+                            if (syncWorker.CancellationPending)
+                                return;
                             try
                             {
                                 i++;
@@ -1207,6 +1220,8 @@ namespace GaldeBex
                         i = 0;
                         for (int j = 1; j <= _apptItems.Count; j++)
                         {
+                            if (syncWorker.CancellationPending)
+                                return;
                             try
                             {
                                 i++;
@@ -1254,8 +1269,10 @@ namespace GaldeBex
                                         myAppt.UserProperties["Sync"].Value = true;
                                         myAppt.Save();
                                         syncWorker.ReportProgress(System.Math.Min(100, (int)((float)j / (float)_apptItems.Count * 100)));
+                                        Marshal.ReleaseComObject(myAppt);
                                         continue;
                                     }
+                                    Marshal.ReleaseComObject(myAppt);
                                     continue;
                                 }
 
@@ -1317,10 +1334,12 @@ namespace GaldeBex
 
         /// <summary>
         /// Runs after DoWork returns, even when DoWork caught its own exceptions, so SyncCompleted
-        /// is set regardless of per-item failures.
+        /// is set regardless of per-item failures; not when Cancel has already disposed the form.
         /// </summary>
         private void SyncWorker_SyncCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (this.IsDisposed)
+                return;
             string contactText = "";
             string calendarText = "";
             this.SyncCompleted = true;

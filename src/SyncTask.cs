@@ -349,6 +349,8 @@ namespace GaldeBex
                     syncWorker.ReportProgress((int)(100 * cPart));
                 }
 
+                if (syncWorker.CancellationPending)
+                    return;
                 ////////////////////////////////////////
                 // download appointments
                 if (_totalBrimeviaAppt > 0)
@@ -378,6 +380,8 @@ namespace GaldeBex
                     int uploaded = 0;
                     foreach (ContactItem currentItem in _contactItems)
                     {
+                        if (syncWorker.CancellationPending)
+                            return;
                         try
                         {
                             if (currentItem.UserProperties["Sync"] != null)
@@ -413,6 +417,8 @@ namespace GaldeBex
                     int uploaded = 0;
                     foreach (AppointmentItem currentItem in _apptItems)
                     {
+                        if (syncWorker.CancellationPending)
+                            return;
                         try
                         {
                             if (currentItem.UserProperties["Sync"] != null)
@@ -811,7 +817,7 @@ namespace GaldeBex
                         }
                         else
                         {
-                            _contactList.Add(objGuid, contactItem);
+                            _contactList[objGuid] = contactItem;
                             // delete all associated elements
                             contactItem.Email1Address = null;
                             contactItem.Email2Address = null;
@@ -1698,6 +1704,8 @@ namespace GaldeBex
 
         private void timerSync_Tick(object sender, EventArgs e)
         {
+            if (syncWorker.IsBusy)
+                return;
             Init();
             if (_total > 0)
             {

@@ -1,5 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -169,6 +172,114 @@ namespace GaldeBex.Tests
                     .Select(i => i is Outlook.ContactItem ? (string)i.FirstName : (string)i.Subject).OrderBy(n => n));
                 Assert.Empty(s.Server.Rows("SELECT * FROM esq.sync"));
             }
+        }
+
+        [Fact]
+        public void InitialSync_CancelStopsTheWorker()
+        {
+            using (AddInSession s = new AddInSession(false, "DownloadAppointment", "true", "DownloadContact", "true"))
+            {
+                s.Server.Execute(
+                    "INSERT INTO esq.contact (guid, staff_guid, first_name, last_name) VALUES (10, 1, 'Ann', 'Server');" +
+                    "INSERT INTO esq.event (guid, staff_guid, staff_calendar_guid, subject, start_dtg, end_dtg) VALUES (20, 1, 1, 'Server hearing', "
+                        + Utils.GetTimeInMilseconds(DateTime.Now.AddDays(-2)) + ", 3600000);");
+                Outlook.MAPIFolder contacts = s.Folder(Outlook.OlDefaultFolders.olFolderContacts);
+                Outlook.ContactItem bob = contacts.Items.Add();
+                bob.LastName = "Outlook";
+                bob.Save();
+                InitSyncTask task = null;
+
+                // Held while it saves the first server contact, the user cancels. (Marshal.ReleaseComObject then ends
+                // the contact download under the stand-in; the event download and the uploads would follow.)
+                WhileWorkerHeld(contacts, () =>
+                {
+                    s.Answer(DialogResult.Yes);
+                    s.Start();
+                    SyncConfig config = Application.OpenForms.OfType<SyncConfig>().Single();
+                    AddInSession.Find<RadioButton>(config, "rbAllContact").PerformClick();
+                    AddInSession.Find<Button>(config, "btnStart").PerformClick();
+                }, () => task = Application.OpenForms.OfType<InitSyncTask>().Single(),
+                    () => AddInSession.Find<Button>(task, "btnCancel").PerformClick());
+
+                Assert.Null(s.Folder(Outlook.OlDefaultFolders.olFolderCalendar).Items.Find("[BrimeviaEventGUID] = '20'"));
+                Assert.Empty(s.Server.Rows("SELECT * FROM esq.contact WHERE last_name = 'Outlook'"));
+                Assert.Equal("false", AddInSession.Setting("InitContactSynchronized"));
+                Assert.False(task.SyncCompleted);
+            }
+        }
+
+        [Fact]
+        public void PeriodicSync_ATickDuringARunIsSkippedAndCancelStopsTheRunBeforeTheUploads()
+        {
+            using (AddInSession s = new AddInSession(false, "DownloadAppointment", "true", "DownloadContact", "true",
+                "InitAppointmentSynchronized", "true", "InitContactSynchronized", "true"))
+            {
+                long start = Utils.GetTimeInMilseconds(DateTime.Now.AddDays(2));
+                s.Server.Execute(
+                    "INSERT INTO esq.event (guid, staff_guid, staff_calendar_guid, subject, start_dtg, end_dtg) VALUES " +
+                    "(20, 1, 1, 'Hearing', " + start + ", 3600000), (21, 1, 1, 'Call', " + start + ", 3600000);" +
+                    "INSERT INTO esq.sync (type, action, link_table, link_guid, staff_guid, dtg) VALUES ('out', 'I', 'evt', 20, 1, 1), ('out', 'I', 'evt', 21, 1, 2);");
+                Outlook.ContactItem bob = s.Folder(Outlook.OlDefaultFolders.olFolderContacts).Items.Add();
+                bob.LastName = "Outlook";
+                bob.Save();
+                s.Start();
+                SyncTask task = (SyncTask)typeof(ThisAddIn).GetField("_syncTask", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                MethodInfo tick = typeof(SyncTask).GetMethod("timerSync_Tick", BindingFlags.Instance | BindingFlags.NonPublic);
+
+                // Held while it saves the first server event, the timer ticks again, then the user cancels.
+                WhileWorkerHeld(s.Folder(Outlook.OlDefaultFolders.olFolderCalendar), () => tick.Invoke(task, new object[] { task, EventArgs.Empty }),
+                    () => task, () =>
+                    {
+                        tick.Invoke(task, new object[] { task, EventArgs.Empty });
+                        AddInSession.Find<Button>(task, "btnCancel").PerformClick();
+                    });
+
+                Assert.NotNull(s.Folder(Outlook.OlDefaultFolders.olFolderCalendar).Items.Find("[BrimeviaEventGUID] = '21'"));
+                Assert.Empty(s.Server.Rows("SELECT * FROM esq.contact WHERE last_name = 'Outlook'"));
+                Assert.Equal("0", AddInSession.Setting("LastSyncTimestamp"));
+            }
+        }
+
+        [Fact]
+        public void PeriodicSync_TwoServerUpdatesOfOneContactLeaveTheRestOfTheBatchApplied()
+        {
+            using (AddInSession s = new AddInSession(false, "DownloadContact", "true", "InitContactSynchronized", "true", "UploadContact", "false"))
+            {
+                s.Server.Execute(
+                    "INSERT INTO esq.contact (guid, staff_guid, first_name) VALUES (10, 1, 'Anne'), (12, 1, 'Carla');" +
+                    "INSERT INTO esq.sync (type, action, link_table, link_guid, staff_guid, dtg) VALUES " +
+                    "('out', 'U', 'con', 10, 1, 1), ('out', 'U', 'con', 10, 1, 2), ('out', 'U', 'con', 12, 1, 3);");
+                Outlook.MAPIFolder contacts = s.Folder(Outlook.OlDefaultFolders.olFolderContacts);
+                foreach (string[] c in new[] { new[] { "10", "Ann" }, new[] { "12", "Carl" } })
+                {
+                    Outlook.ContactItem contact = contacts.Items.Add();
+                    contact.FirstName = c[1];
+                    contact.UserProperties.Add("BrimeviaContactGUID", Outlook.OlUserPropertyType.olText).Value = c[0];
+                    contact.Save();
+                }
+                s.Start();
+
+                Assert.True(s.SyncTick());
+
+                Assert.Equal(new[] { "Anne", "Carla" }, contacts.Items.Cast<Outlook.ContactItem>().Select(c => c.FirstName).OrderBy(n => n));
+            }
+        }
+
+        /// <summary>
+        /// Starts a sync and holds its worker in the folder's ItemAdd (raised on the worker thread as
+        /// it saves the first item from the server) while the user acts; then lets it run to its end.
+        /// </summary>
+        private static void WhileWorkerHeld(Outlook.MAPIFolder folder, Action start, Func<Form> form, Action act)
+        {
+            ManualResetEventSlim reached = new ManualResetEventSlim(), go = new ManualResetEventSlim();
+            folder.Items.ItemAdd += item => { reached.Set(); go.Wait(30000); };
+            start();
+            Assert.True(AddInSession.Pump(() => reached.IsSet));
+            Form held = form();
+            BackgroundWorker worker = (BackgroundWorker)held.GetType().GetField("syncWorker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(held);
+            act();
+            go.Set();
+            Assert.True(AddInSession.Pump(() => !worker.IsBusy, 30000));
         }
     }
 }
