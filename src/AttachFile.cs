@@ -109,6 +109,8 @@ namespace GaldeBex
                 if (gridRevisionList.Visible && gridRevisionList.SelectedRows.Count != 1)
                 {
                     MessageBox.Show("Please select a file revision by selecting the entire row", "Select a file revision", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    // The button has already set OK; None keeps the dialog open.
+                    DialogResult = DialogResult.None;
                     return;
                 }
                 if (gridRevisionList.Visible && gridRevisionList.SelectedRows.Count == 1)
@@ -122,7 +124,19 @@ namespace GaldeBex
                 // When the grid is hidden (fewer than two revisions), the file picked in the file
                 // list is the one used.
                 SelectedFile = _selectedMatterFile;
+                if (SelectedFile == null)
+                {
+                    MessageBox.Show("Please select a file", "Select a file", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    DialogResult = DialogResult.None;
+                    return;
+                }
                 DownloadFile();
+                // A failed download has been reported; the dialog stays open and reports no file.
+                if (fullPathFilename == null)
+                {
+                    DialogResult = DialogResult.None;
+                    return;
+                }
 
                 Close();
                 // Close is followed by Dispose, so the caller must read SelectedFile and
@@ -337,14 +351,19 @@ namespace GaldeBex
                 }
             }
             senderComboBox.DropDownWidth = width;
+            g.Dispose();
         }
 
         private void cbDocTypeList_SelectedIndexChanged(object sender, EventArgs e)
         {
             String selectedTypeName = (String)cbDocTypeList.SelectedItem;
             // The placeholder item matches no type, so choosing it leaves _selectedDocType empty,
-            // meaning no type filter.
+            // meaning no type filter. The subtype filter and list are cleared with it; a type
+            // with subtypes shows the list again below.
             _selectedDocType = "";
+            _selectedDocSubType = "";
+            lblSubtype.Visible = false;
+            cbDocSubTypeList.Visible = false;
             foreach (string typeGuid in HdxAddInConfig.DocumentTypeList.Keys)
             {
                 // Names are compared case-insensitively, and the first matching key wins.
@@ -438,14 +457,13 @@ namespace GaldeBex
                     {
                         String postfix = tokens[1];
                         selectedFilename = postfix;
-                        // If the part after the tilde has no dot, LastIndexOf gives -1 and
-                        // Substring throws. The outer catch then reports it and nothing is
-                        // downloaded.
+                        // If the part after the tilde has no dot, there is no extension to
+                        // append and the stored name is used as it is.
                         Int32 index = postfix.LastIndexOf(".");
-                        String extension = postfix.Substring(index);
                         // This changes SelectedFile itself. A second call on the same object sees
                         // "~." and takes the else branch, so the extension is not appended twice.
-                        SelectedFile.HdxFilename = SelectedFile.HdxFilename + "~" + extension ;
+                        if (index >= 0)
+                            SelectedFile.HdxFilename = SelectedFile.HdxFilename + "~" + postfix.Substring(index);
                     }
                     else
                         selectedFilename = SelectedFile.HdxFilename;

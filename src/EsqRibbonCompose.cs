@@ -126,11 +126,11 @@ namespace GaldeBex
                     this.txtDuration.Text = "0.1";
                 }
                 else
-                    this.txtDuration.Text = string.Format("{0:0.0}", sw.Elapsed.TotalHours);
+                    this.txtDuration.Text = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", sw.Elapsed.TotalHours);
                 // Hours in the box are converted to milliseconds for the event. For example, 0.1 h
                 // gives 0.1 × 3600 × 1000 = 360000 ms. The box is parsed with the invariant
-                // culture, so "0.1" parses the same on every locale. The formatting above must
-                // keep a dot as the separator for that to hold.
+                // culture, so "0.1" parses the same on every locale. The formatting above uses
+                // the invariant culture too, so it keeps a dot as the separator.
                 _duration = Convert.ToInt32((Convert.ToDouble(this.txtDuration.Text, CultureInfo.InvariantCulture) * 60 * 60) * 1000);
                 AddMatterInfo();
             }
@@ -390,8 +390,8 @@ namespace GaldeBex
 
         /// <summary>
         /// Uploads the sent mail, an optional time event and the attachments, links them, then
-        /// saves the matter properties on the item. Any exception is swallowed so that sending goes
-        /// on.
+        /// saves the matter properties on the item. Any exception is shown to the user and not
+        /// thrown, so that sending goes on.
         /// </summary>
         public void UploadEmail()
         {
@@ -412,8 +412,9 @@ namespace GaldeBex
                 string emailHtmlBodyPlusSignature = CurrentMailItem.HTMLBody;
                 string emailSubject = CurrentMailItem.Subject;
                 string emailMessageId = CurrentMailItem.EntryID;
-                long emailDate = Utils.GetTimeInMilseconds(CurrentMailItem.ReceivedTime);
-                // A mail without an entry id uses its received time in milliseconds as the message
+                // A mail not yet sent has no received time of its own, so it is dated now.
+                long emailDate = Utils.GetTimeInMilseconds(CurrentMailItem.Sent ? CurrentMailItem.ReceivedTime : DateTime.Now);
+                // A mail without an entry id uses its date in milliseconds as the message
                 // id.
                 if (emailMessageId == null)
                 {
@@ -564,7 +565,7 @@ namespace GaldeBex
 
                     if (_duration > 0)
                     {
-                        UploadEvent(emailSubject, _duration);
+                        UploadEvent(CurrentMailItem.Subject, _duration);
                     }
                 }
 
@@ -581,8 +582,9 @@ namespace GaldeBex
                 AddMatterInfo();
                 ThisAddIn.AddUpdateLinkInfo(toEmail, _selectedMatterGuid, _selectedMatterLabel);
             }
-            catch
+            catch (System.Exception ex)
             {
+                MessageBox.Show("Error filing email: " + ex.Message);
             }
         }
 
@@ -759,7 +761,7 @@ namespace GaldeBex
                     this.txtDuration.Text = "0.1";
                 }
                 else
-                txtDuration.Text = string.Format("{0:0.0}", sw.Elapsed.TotalHours);
+                txtDuration.Text = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", sw.Elapsed.TotalHours);
                 _duration = Convert.ToInt32((Convert.ToDouble(this.txtDuration.Text, CultureInfo.InvariantCulture) * 60 * 60) * 1000);
                 AddMatterInfo();
             }

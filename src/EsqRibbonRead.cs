@@ -638,7 +638,7 @@ namespace GaldeBex
 
                 if (EmailRead && (HdxAddInConfig.BillReadEmailEvent))
                 {
-                    UploadEvent(subject, Convert.ToInt64(HdxAddInConfig.DefaultReadEventDuration) * 60 * 1000);
+                    UploadEvent(CurrentMailItem.Subject, Convert.ToInt64(HdxAddInConfig.DefaultReadEventDuration) * 60 * 1000);
                 }
 
                 // Stamps the matter, event and inbox ids on the Outlook item so that reopening it
@@ -650,7 +650,8 @@ namespace GaldeBex
             }
             catch (System.Exception)
             {
-
+                // The caller reports the failure; the mail is not marked as linked.
+                throw;
             }
 
         }
@@ -685,7 +686,7 @@ namespace GaldeBex
 
             if (EmailRead && (HdxAddInConfig.BillReadEmailEvent))
             {
-                UploadEvent(CurrentMailItem.Subject.Replace("'", "''").Replace("&", " "), 
+                UploadEvent(CurrentMailItem.Subject,
                     Convert.ToInt64(HdxAddInConfig.DefaultReadEventDuration) * 60*1000);
             }
             AddMatterInfo();
@@ -887,6 +888,8 @@ namespace GaldeBex
             }
             catch (System.Exception)
             {
+                // Nothing more is uploaded for a mail that was never inserted.
+                throw;
             }
 
         }

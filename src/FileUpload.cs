@@ -99,11 +99,10 @@ namespace GaldeBex
             TimeSpan ts = fileLastWriteTime.Subtract(UnixEpoch);
             SelectedFile.LastUpdateTimestamp = (long)ts.TotalMilliseconds;
 
-            // FileExt keeps the leading dot. With no dot in the path, LastIndexOf returns -1 and
-            // Substring throws ArgumentOutOfRangeException. A dot in a folder name with none in
-            // the file name yields a tail of the path instead.
+            // FileExt keeps the leading dot. With no dot in the path it is empty. A dot in a
+            // folder name with none in the file name yields a tail of the path instead.
             int i = SelectedFile.FullPath.LastIndexOf(".");
-            string FileExt = SelectedFile.FullPath.Substring(i);
+            string FileExt = i < 0 ? "" : SelectedFile.FullPath.Substring(i);
 
             // When IsNewFile is false, HdxFilename is left as it was.
             if (IsNewFile && !IsEmailAttachment)
@@ -124,11 +123,12 @@ namespace GaldeBex
         private string BuildHDXQuery()
         {
             // Values are joined with ";" and "=" without escaping, so a description containing
-            // either character changes how the query splits.
+            // either character changes how the query splits. Only the description has its quotes
+            // doubled and each "&" (which splits the QOBJ part) turned into a space.
             string query = "esq.attachment.link_guid=" + LinkGuid + ";esq.attachment.link_table=" + LinkTableName + ";" +
                 "esq.attachment.file_name=" + SelectedFile.HdxFilename + ";esq.attachment.file_index_name=" + SelectedFile.Filename +
                 ";esq.attachment.dtg=" + SelectedFile.LastUpdateTimestamp.ToString() + ";esq.attachment.staff_guid=" + SelectedFile.StaffGuid +
-                ";esq.attachment.description=" + SelectedFile.FileDescription + ";esq.attachment.private=" + SelectedFile.IsPrivate + ";HDXLID=" +
+                ";esq.attachment.description=" + (SelectedFile.FileDescription ?? "").Replace("'", "''").Replace("&", " ") + ";esq.attachment.private=" + SelectedFile.IsPrivate + ";HDXLID=" +
                 HdxConnectionParams.HdxSessionId + ";HDXMOB=" + HdxConnectionParams.HdxMobileId;
             return query;
         }
@@ -209,7 +209,7 @@ namespace GaldeBex
             }
             stream.Write(boundarybytes, 0, boundarybytes.Length);
 
-            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n Content-Type: application/octet-stream\r\n\r\n";
+            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
 
             for (int i = 0; i < files.Length; i++)
             {
@@ -232,7 +232,9 @@ namespace GaldeBex
                     stream.Write(buffer, 0, bytesRead);
                 }
 
-                stream.Write(boundarybytes, 0, boundarybytes.Length);
+                // The last part ends with the closing boundary, which carries two trailing dashes.
+                byte[] endbytes = (i < files.Length - 1) ? boundarybytes : Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                stream.Write(endbytes, 0, endbytes.Length);
                 fileStream.Close();
             }
             // ContentLength has to be set before GetRequestStream is called.
@@ -249,8 +251,8 @@ namespace GaldeBex
             requestStream.Close();
 
             WebResponse webResponse = null;
-            // Any failure while getting the response is caught here and not rethrown, so the
-            // caller gets no signal of an upload error.
+            // A failure while getting the response (an error status or a broken connection)
+            // closes the response and is rethrown to the caller.
             try
             {
                 webResponse = webRequest.GetResponse();
@@ -263,6 +265,7 @@ namespace GaldeBex
                     webResponse.Close();
                     webResponse = null;
                 }
+                throw;
             }
             finally
             {

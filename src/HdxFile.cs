@@ -170,12 +170,8 @@ namespace GaldeBex
             }
             set
             {
+                // Kept as given; FileUpload escapes it where it goes into the query.
                 _fileDescription = value;
-                // Doubles single quotes and turns each "&" into a space as the value is stored, so
-                // the getter never returns the text as assigned. A null value throws.
-                _fileDescription = _fileDescription.Replace("'", "''");
-                _fileDescription = _fileDescription.Replace("&", " ");
-
             }
         }
 

@@ -239,6 +239,8 @@ namespace GaldeBex
                         // move throws is not retried on the next tick; the lock is held across the
                         // moves, so AddMailItemToBeMoved waits until this pass ends.
                         _mailItemExtList.RemoveAt(loop);
+                        // The next entry has moved down into this index.
+                        loop--;
                         // Call the auto move after sometime to avoid exception
                         mailItemExt.Item.Move(mailItemExt.DestFolder);
                     }

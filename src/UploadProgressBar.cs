@@ -199,8 +199,12 @@ namespace GaldeBex
 
             pbSyncStatus.Visible = false;
             // The sent count is the total minus the skipped items. For example, 10 selected with 2
-            // already linked reports "8 ... records sent".
-            _log = (_log + ((_total - _skipped).ToString() + " " + _type.ToString() + " records sent to MilaNix successfully."));
+            // already linked reports "8 ... records sent". A worker that threw stopped early, so
+            // its error is shown instead.
+            if (e.Error != null)
+                _log = _log + "Upload stopped by an error: " + e.Error.Message;
+            else
+                _log = (_log + ((_total - _skipped).ToString() + " " + _type.ToString() + " records sent to MilaNix successfully."));
             label1.Text = _log;
             btnCancel.Text = "Ok";
             // The window is repainted before the thread sleeps. Otherwise the summary and the "Ok"

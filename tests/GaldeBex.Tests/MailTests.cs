@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -154,7 +158,8 @@ namespace GaldeBex.Tests
             {
                 string doc = Path.Combine(Path.GetTempPath(), "brief.txt");
                 File.WriteAllText(doc, "Brief for Smith");
-                new FileUpload { SelectedFile = new HdxFile { FullPath = doc, Filename = "brief.txt", StaffGuid = "1", IsPrivate = "N" }, LinkGuid = "1" }.Upload();
+                new FileUpload { SelectedFile = new HdxFile { FullPath = doc, Filename = "brief.txt", StaffGuid = "1", IsPrivate = "N", FileDescription = "Smith's brief" }, LinkGuid = "1" }.Upload();
+                s.Server.Execute("INSERT INTO esq.attachment (link_guid, link_table, file_name, file_index_name, dtg) VALUES (1, 'mat', 'HDX~gone.txt~1~demo~N~1~mat~1~.txt', 'gone.txt', 1)");
 
                 Outlook.MailItem mail = (Outlook.MailItem)s.Outlook.CreateItem(Outlook.OlItemType.olMailItem);
                 mail.Recipients.Add("client@example.com");
@@ -168,16 +173,39 @@ namespace GaldeBex.Tests
                 Assert.Equal("Update on SMITH-001", mail.Subject);
                 Assert.Equal("<p>Matter SMITH-001 (1001): Smith estate administration</p>", mail.HTMLBody);
 
+                // A document the server has no file for: the failed download is told and the
+                // dialog does not answer OK (Mono ends it anyway; Cancel ends it where it stays).
+                DialogResult failed = DialogResult.OK;
+                s.Answer(form =>
+                {
+                    ComboBox files = AddInSession.Find<ComboBox>(form, "cmbFileList");
+                    files.Focus();
+                    files.SelectedIndex = 1;
+                    form.BeginInvoke(new Action(() => // after this answer, so the error message is answered too
+                    {
+                        AddInSession.Find<Button>(form, "btnOpen").PerformClick();
+                        failed = form.DialogResult;
+                        if (!form.IsDisposed) AddInSession.Find<Button>(form, "btnCancel").PerformClick();
+                    }));
+                    return true;
+                });
+                ribbon.btnAttachFile.PerformClick();
+                Assert.NotEqual(DialogResult.OK, failed);
+                Assert.Contains(s.Messages, m => m.StartsWith("Error downloading file:gone.txt"));
+
+                string memo = null;
                 s.Answer(form =>
                 {
                     ComboBox files = AddInSession.Find<ComboBox>(form, "cmbFileList");
                     files.Focus(); // entering the box lists the matter's documents
                     files.SelectedIndex = 0;
+                    memo = ((HdxFile)files.SelectedItem).FileDescription;
                     AddInSession.Find<Button>(form, "btnOpen").PerformClick();
                     return true;
                 });
                 ribbon.btnAttachFile.PerformClick();
                 Assert.Equal("brief.txt", mail.Attachments[1].FileName);
+                Assert.Equal("Smith's brief", memo);
 
                 mail.Send();
                 Dictionary<string, object> sent = s.Server.Rows("SELECT * FROM esq.inbox").Single();
@@ -192,6 +220,74 @@ namespace GaldeBex.Tests
                 Assert.Equal(1800000L, time["end_dtg"]);
                 File.Delete(doc);
                 File.Delete("brief.txt");
+                File.Delete("gone.txt");
+            }
+        }
+
+        [Fact]
+        public void ComposeRibbon_TimesBillableMailInTenthsOfAnHourOnACommaDecimalLocale()
+        {
+            using (AddInSession s = new AddInSession())
+            {
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                try
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    EsqRibbonCompose ribbon = TimeTwelveMinutes(s);
+                    ((Outlook.MailItem)s.Outlook.Inspectors[1].CurrentItem).Send();
+                    Assert.Equal(720000L, s.Server.Rows("SELECT end_dtg FROM esq.event").Single()["end_dtg"]);
+
+                    ribbon = TimeTwelveMinutes(s);
+                    ribbon.btnStartStop.PerformClick(); // Stop
+                    Assert.Equal("0.2", ribbon.txtDuration.Text);
+                    Assert.Equal(720000, ((Outlook.MailItem)s.Outlook.Inspectors[1].CurrentItem).UserProperties["BrimeviaEventDuration"].Value);
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+            }
+        }
+
+        /// <summary>A new billable mail to the Smith matter whose timer has run 12 minutes (0.2 h).</summary>
+        private static EsqRibbonCompose TimeTwelveMinutes(AddInSession s)
+        {
+            Outlook.MailItem mail = (Outlook.MailItem)s.Outlook.CreateItem(Outlook.OlItemType.olMailItem);
+            mail.Recipients.Add("client@example.com");
+            mail.HTMLBody = "<p>Advice</p>";
+            mail.Display();
+            EsqRibbonCompose ribbon = s.Outlook.Inspectors[1].Ribbons.OfType<EsqRibbonCompose>().Single();
+            ribbon.cmbMatter.PerformTextChanged("SMITH");
+            ribbon.chkBillable.PerformClick();
+            // Twelve minutes are not waited for: they are put on the ribbon's running stopwatch.
+            Stopwatch sw = (Stopwatch)typeof(EsqRibbonCompose).GetField("sw", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ribbon);
+            typeof(Stopwatch).GetField("elapsed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(sw, 12 * 60 * Stopwatch.Frequency);
+            return ribbon;
+        }
+
+        [Fact]
+        public void Link_MailTheServerRefuses_IsNeitherMarkedLinkedNorReportedSent()
+        {
+            using (AddInSession s = new AddInSession())
+            {
+                Outlook.MailItem first = s.ReceiveMail("First");
+                Outlook.MailItem second = s.ReceiveMail("Second");
+                s.Server.Execute("DROP TABLE esq.inbox"); // every mail insert now fails on the server
+
+                first.Display();
+                EsqRibbonRead ribbon = s.Outlook.Inspectors[1].Ribbons.OfType<EsqRibbonRead>().Single();
+                ribbon.cmbMatter.PerformTextChanged("SMITH");
+                ribbon.btnLink.PerformClick();
+                Assert.Equal("Link", ribbon.btnLink.Label);
+                Assert.Contains(s.Messages, m => m.StartsWith("Error linking email"));
+
+                s.SearchMatter("SMITH");
+                s.SearchMatter(Smith);
+                s.Select(s.Folder(Outlook.OlDefaultFolders.olFolderInbox), first, second);
+                s.Click(3);
+                Label status = AddInSession.Find<Label>(Application.OpenForms.OfType<UploadProgressBar>().Single(), "label1");
+                Assert.True(AddInSession.Pump(() => !Application.OpenForms.OfType<UploadProgressBar>().Any(), 20000));
+                Assert.StartsWith("Upload stopped by an error", status.Text);
             }
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -93,6 +95,26 @@ namespace GaldeBex.Tests
                 typeof(FileUpload).GetMethod("BuildHDXFilename", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(upload, null);
                 Assert.Equal("report.pdf~" + ms + "~.pdf", attachment.HdxFilename);
                 Assert.True(Utils.IsEmailAttachment(attachment.HdxFilename));
+
+                // A file with no dot in its name or folder has no extension.
+                string plain = Path.Combine(dir, "README");
+                File.WriteAllText(plain, "text");
+                new FileUpload { SelectedFile = new HdxFile { Filename = "README", FullPath = plain, IsPrivate = "N", StaffGuid = "1" }, LinkGuid = "3" }.Upload();
+                Assert.Matches(@"^HDX~README~\d+~demo~N~3~mat~1~$", (string)s.Server.Rows("SELECT file_name FROM esq.attachment WHERE link_guid = 3").Single()["file_name"]);
+
+                // A server answering with an error status: the upload fails for its caller.
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+                probe.Stop();
+                using (HttpListener failing = new HttpListener())
+                {
+                    failing.Prefixes.Add(url);
+                    failing.Start();
+                    failing.BeginGetContext(ar => { HttpListenerResponse r = failing.EndGetContext(ar).Response; r.StatusCode = 500; r.Close(); }, null);
+                    Connect(url + "esq");
+                    Assert.Throws<WebException>(() => new FileUpload { SelectedFile = document, LinkGuid = "2" }.Upload());
+                }
                 Directory.Delete(dir, true);
             }
         }
