@@ -209,7 +209,7 @@ namespace GaldeBex
             }
             stream.Write(boundarybytes, 0, boundarybytes.Length);
 
-            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
+            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n Content-Type: application/octet-stream\r\n\r\n";
 
             for (int i = 0; i < files.Length; i++)
             {
@@ -232,9 +232,7 @@ namespace GaldeBex
                     stream.Write(buffer, 0, bytesRead);
                 }
 
-                // The last part ends with the closing boundary, which carries two trailing dashes.
-                byte[] endbytes = (i < files.Length - 1) ? boundarybytes : Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-                stream.Write(endbytes, 0, endbytes.Length);
+                stream.Write(boundarybytes, 0, boundarybytes.Length);
                 fileStream.Close();
             }
             // ContentLength has to be set before GetRequestStream is called.
