@@ -65,10 +65,7 @@ namespace GaldeBex.Tests
         {
             using (AddInSession s = new AddInSession(false, "DownloadAppointment", "true", "DownloadContact", "true"))
             {
-                s.Server.Execute(
-                    "INSERT INTO esq.contact (guid, staff_guid, first_name, last_name) VALUES (10, 1, 'Ann', 'Server');" +
-                    "INSERT INTO esq.event (guid, staff_guid, staff_calendar_guid, subject, start_dtg, end_dtg) VALUES (20, 1, 1, 'Server hearing', "
-                        + Utils.GetTimeInMilseconds(DateTime.Now.AddDays(-2)) + ", 3600000);");
+                AddServerContactAndEvent(s);
                 Outlook.AppointmentItem linked = s.Folder(Outlook.OlDefaultFolders.olFolderCalendar).Items.Add();
                 linked.Subject = "Hearing";
                 linked.Start = DateTime.Now.AddDays(-2);
@@ -179,10 +176,7 @@ namespace GaldeBex.Tests
         {
             using (AddInSession s = new AddInSession(false, "DownloadAppointment", "true", "DownloadContact", "true"))
             {
-                s.Server.Execute(
-                    "INSERT INTO esq.contact (guid, staff_guid, first_name, last_name) VALUES (10, 1, 'Ann', 'Server');" +
-                    "INSERT INTO esq.event (guid, staff_guid, staff_calendar_guid, subject, start_dtg, end_dtg) VALUES (20, 1, 1, 'Server hearing', "
-                        + Utils.GetTimeInMilseconds(DateTime.Now.AddDays(-2)) + ", 3600000);");
+                AddServerContactAndEvent(s);
                 Outlook.MAPIFolder contacts = s.Folder(Outlook.OlDefaultFolders.olFolderContacts);
                 Outlook.ContactItem bob = contacts.Items.Add();
                 bob.LastName = "Outlook";
@@ -269,6 +263,15 @@ namespace GaldeBex.Tests
         /// Starts a sync and holds its worker in the folder's ItemAdd (raised on the worker thread as
         /// it saves the first item from the server) while the user acts; then lets it run to its end.
         /// </summary>
+        /// <summary>A server contact (10) and a server event (20) two days ago, for the initial sync.</summary>
+        private static void AddServerContactAndEvent(AddInSession s)
+        {
+            s.Server.Execute(
+                "INSERT INTO esq.contact (guid, staff_guid, first_name, last_name) VALUES (10, 1, 'Ann', 'Server');" +
+                "INSERT INTO esq.event (guid, staff_guid, staff_calendar_guid, subject, start_dtg, end_dtg) VALUES (20, 1, 1, 'Server hearing', "
+                    + Utils.GetTimeInMilseconds(DateTime.Now.AddDays(-2)) + ", 3600000);");
+        }
+
         private static void WhileWorkerHeld(Outlook.MAPIFolder folder, Action start, Func<Form> form, Action act)
         {
             ManualResetEventSlim reached = new ManualResetEventSlim(), go = new ManualResetEventSlim();
