@@ -43,10 +43,10 @@ namespace GaldeBex
             {
                 try
                 {
-                    string matterGuid, matterLabel, eventGuid, eventTypeGuid, repeatForward, repeatReverse;
-                    bool doNotSynch;
+                    string matterGuid, matterLabel, eventGuid, eventTypeGuid, billable, repeatIds;
+                    bool synced;
 
-                    EsqCalendarRibbon.CheckMatterInfo(appointment, out matterGuid, out matterLabel, out eventGuid, out eventTypeGuid, out repeatForward, out repeatReverse, out doNotSynch);
+                    EsqCalendarRibbon.CheckMatterInfo(appointment, out matterGuid, out matterLabel, out eventGuid, out eventTypeGuid, out billable, out repeatIds, out synced);
                     // This is remembered before any early return, so the ItemChange that Outlook
                     // raises right after an add can be matched to this add.
                     _lastAddedApptID = appointment.GlobalAppointmentID;
@@ -87,14 +87,14 @@ namespace GaldeBex
                             return;
                         }
 
-                        // When the item is marked not to synchronise, the remembered ID is kept so
+                        // When the item is already marked as synced, the remembered ID is kept so
                         // the ItemChange that follows is matched to this add and skipped too.
-                        if (doNotSynch)
+                        if (synced)
                         {
                             return;
                         }
 
-                        EsqCalendarRibbon ribbon = new EsqCalendarRibbon(matterGuid, matterLabel, appointment, repeatForward, repeatReverse);
+                        EsqCalendarRibbon ribbon = new EsqCalendarRibbon(matterGuid, matterLabel, appointment, billable, repeatIds);
                         ribbon.UploadAppointment();
                     }
                 }
@@ -120,9 +120,9 @@ namespace GaldeBex
                 string matterLabel = null;
                 string eventGuid = null;
                 string eventTypeGuid = null;
-                string repeatForward = null;
-                string repeatReverse = null;
-                bool doNotSynch = false;
+                string billable = null;
+                string repeatIds = null;
+                bool synced = false;
                 #endregion
 
                 try
@@ -131,7 +131,7 @@ namespace GaldeBex
                     if (appointment.MeetingStatus == OlMeetingStatus.olMeetingReceived && appointment.BusyStatus == OlBusyStatus.olTentative)
                         return;
 
-                    EsqCalendarRibbon.CheckMatterInfo(appointment, out matterGuid, out matterLabel, out eventGuid, out eventTypeGuid, out repeatForward, out repeatReverse, out doNotSynch);
+                    EsqCalendarRibbon.CheckMatterInfo(appointment, out matterGuid, out matterLabel, out eventGuid, out eventTypeGuid, out billable, out repeatIds, out synced);
 
                     if (!string.IsNullOrEmpty(eventGuid))
                     {
@@ -142,11 +142,11 @@ namespace GaldeBex
                     // Changes made while the initial synchronisation runs are not uploaded.
                     if (InitSyncTask.Busy) return;
 
-                    // When this change belongs to the item just added and that item is marked not
-                    // to synchronise, it is skipped; any other item becomes the remembered one.
+                    // When this change belongs to the item just added and that item is already
+                    // marked as synced, it is skipped; any other item becomes the remembered one.
                     if (appointment.GlobalAppointmentID == _lastAddedApptID)
                     {
-                        if (doNotSynch)
+                        if (synced)
                             return;
                     }
                     else
@@ -164,7 +164,7 @@ namespace GaldeBex
                             ribbon.IsNewAppointment = false;
                             ribbon.EventGUID = eventGuid;
                             ribbon.SelectedEventTypeGuid = eventTypeGuid;
-                            ribbon.RepeatEventGUIDS = repeatReverse;
+                            ribbon.RepeatEventGUIDS = repeatIds;
                         }
                         else
                         {
@@ -207,11 +207,11 @@ namespace GaldeBex
                     string matterLabel = null;
                     string eventGuid = null;
                     string eventTypeGuid = null;
-                    string repeatForward = null;
-                    string repeatReverse = null;
-                    bool doNotSynch = false;
+                    string billable = null;
+                    string repeatIds = null;
+                    bool synced = false;
 
-                    EsqCalendarRibbon.CheckMatterInfo(appointment, out matterGuid, out matterLabel, out eventGuid, out eventTypeGuid, out repeatForward, out repeatReverse, out doNotSynch);
+                    EsqCalendarRibbon.CheckMatterInfo(appointment, out matterGuid, out matterLabel, out eventGuid, out eventTypeGuid, out billable, out repeatIds, out synced);
 
                     // A moved or deleted invitation from another organizer only removes this staff
                     // member as an attendee; the event itself is left in Brimevia.
@@ -237,7 +237,7 @@ namespace GaldeBex
                         }
                         else
                         {
-                            EsqCalendarRibbon.DeleteEvent(eventGuid, repeatReverse);
+                            EsqCalendarRibbon.DeleteEvent(eventGuid, repeatIds);
                         }
                     }
                 }

@@ -70,9 +70,9 @@ namespace GaldeBex
                     if (HdxAddInConfig.UploadContact)
                     {
                         string contactGuid;
-                        bool flag;
-                        CheckMilaNixInfo(aContactItem, out contactGuid, out flag);
-                        if (flag) return;
+                        bool synced;
+                        CheckMilaNixInfo(aContactItem, out contactGuid, out synced);
+                        if (synced) return;
 
                         if (!string.IsNullOrEmpty(contactGuid) &&
                             ThisAddIn.ContactSynchronizedFromBrimevia(contactGuid))
@@ -99,8 +99,8 @@ namespace GaldeBex
                 try
                 {
                     string contactGuid;
-                    bool flag;
-                    CheckMilaNixInfo(aContactItem, out contactGuid, out flag);
+                    bool synced;
+                    CheckMilaNixInfo(aContactItem, out contactGuid, out synced);
                     if (InitSyncTask.Busy)
                         return;
 
@@ -115,7 +115,7 @@ namespace GaldeBex
                         if (aContactItem.EntryID == _lastChangedContactID ||
                             aContactItem.EntryID == _lastAddedContactID)
                         {
-                            if (flag)
+                            if (synced)
                             {
                                 _lastAddedContactID = null;
                                 _lastChangedContactID = null;
@@ -971,14 +971,14 @@ namespace GaldeBex
             contact.UserProperties["Sync"].Value = flag;
         }
 
-        private void CheckMilaNixInfo(Outlook.ContactItem contact, out string contactGuid, out bool flag)
+        private void CheckMilaNixInfo(Outlook.ContactItem contact, out string contactGuid, out bool synced)
         {
             contactGuid = null;
-            flag = false;
+            synced = false;
             if (contact.UserProperties["BrimeviaContactGUID"] != null)
                 contactGuid = contact.UserProperties["BrimeviaContactGUID"].Value as String;
             if (contact.UserProperties["Sync"] != null)
-                flag = (contact.UserProperties["Sync"].Value as Boolean?) ?? false;
+                synced = (contact.UserProperties["Sync"].Value as Boolean?) ?? false;
         }
     }
 }

@@ -497,9 +497,9 @@ namespace GaldeBex
             string eventTypeId;
             string billable;
             string repeatIds;
-            bool flag;
+            bool synced;
 
-            CheckMatterInfo(item, out matId, out matLabel, out eventId, out eventTypeId, out billable, out repeatIds, out flag);
+            CheckMatterInfo(item, out matId, out matLabel, out eventId, out eventTypeId, out billable, out repeatIds, out synced);
 
             if (eventId != null && eventId.Length > 0)
             {
@@ -629,7 +629,7 @@ namespace GaldeBex
         #endregion
 
         #region "Update event"
-        private void UploadEvent(string subject, string body, string eventTypeGUID, bool billable, bool pFlag, DateTime startUTC, long durationInMs, string requriedAttendee, string optionalAttendee, string outlookEntryId)
+        private void UploadEvent(string subject, string body, string eventTypeGUID, bool billable, bool isPrivate, DateTime startUTC, long durationInMs, string requriedAttendee, string optionalAttendee, string globalAppointmentId)
         {
             string billableString;
             string outlookPrivateFlag = "N";
@@ -654,7 +654,7 @@ namespace GaldeBex
                 billableString = "N";
             }
 
-            if (pFlag)
+            if (isPrivate)
             {
                 outlookPrivateFlag = "Y";
             }
@@ -717,7 +717,7 @@ namespace GaldeBex
                     ";esq.event.billable=" + billableString +
                     ";esq.event.import_ccode=estimate" +
                     ";esq.event.notify=N"+
-                    ";esq.event.import_guid=" + outlookEntryId +
+                    ";esq.event.import_guid=" + globalAppointmentId +
                     ";esq.event.color=#7733FF" +
                     ";esq.event.start_dtg=" + Utils.GetUtcTimeInMilseconds(startUTC).ToString() +
                     ";esq.event.end_dtg=" + durationInMs.ToString() +
@@ -737,7 +737,7 @@ namespace GaldeBex
                     ";esq.event.billable=" + billableString +
                     ";esq.event.import_ccode=estimate" +
                     ";esq.event.notify=N" +
-                    ";esq.event.import_guid=" + outlookEntryId +
+                    ";esq.event.import_guid=" + globalAppointmentId +
                     ";esq.event.color=#7733FF" +
                     ";esq.event.start_dtg=" + Utils.GetUtcTimeInMilseconds(startUTC).ToString() +
                     ";esq.event.end_dtg=" + durationInMs.ToString(),
@@ -870,7 +870,7 @@ namespace GaldeBex
         }
 
         private void UpdateEvent(string eventGUID, string repeatIds, string subject, string body, string eventTypeGUID, bool billable, 
-            bool pFlag, DateTime startUTC, long durationInMs, string requriedAttendee, string optionalAttendee)
+            bool isPrivate, DateTime startUTC, long durationInMs, string requriedAttendee, string optionalAttendee)
         {
             _isInvoiced = false;
             IsEventInvoiced(eventGUID);
@@ -932,7 +932,7 @@ namespace GaldeBex
             }
 
             string privateFlag = "N";
-            if (pFlag)
+            if (isPrivate)
             {
                 privateFlag = "Y";
             }
@@ -1075,10 +1075,10 @@ namespace GaldeBex
             string eventTypeId;
             string billable;
             string repeatIds;
-            bool flag;
+            bool synced;
 
-            CheckMatterInfo(CurrentAppointmentItem, out matId, out matLabel, out eventId, out eventTypeId, out billable, out repeatIds, out flag);
-            if (flag)
+            CheckMatterInfo(CurrentAppointmentItem, out matId, out matLabel, out eventId, out eventTypeId, out billable, out repeatIds, out synced);
+            if (synced)
             {
                 return;
             }
@@ -1196,7 +1196,7 @@ namespace GaldeBex
             }
         }
 
-        public static void CheckMatterInfo(Outlook.AppointmentItem item, out string matId, out string matLabel, out string eventId, out string eventTypeId, out string billable, out string repeatIds, out bool flag)
+        public static void CheckMatterInfo(Outlook.AppointmentItem item, out string matId, out string matLabel, out string eventId, out string eventTypeId, out string billable, out string repeatIds, out bool synced)
         {
             matId = null;
             eventId = null;
@@ -1204,7 +1204,7 @@ namespace GaldeBex
             billable = null;
             matLabel = null;
             repeatIds = null;
-            flag = false;
+            synced = false;
             if (item.UserProperties["BrimeviaMatterGUID"] != null)
             {
                 matId = item.UserProperties["BrimeviaMatterGUID"].Value;
@@ -1237,7 +1237,7 @@ namespace GaldeBex
 
             if (item.UserProperties["Sync"] != null)
             {
-                flag = item.UserProperties["Sync"].Value;
+                synced = item.UserProperties["Sync"].Value;
             }
 
             //only for attendee in CC field or TO field.
@@ -1257,7 +1257,7 @@ namespace GaldeBex
 
                     if (eventId != null && eventId.Length > 0)
                     {
-                        flag = true;
+                        synced = true;
                     }
                 }
             }

@@ -52,21 +52,21 @@ namespace GaldeBex
                 return false;
             }
 
-            Boolean flag = true;
+            Boolean isValid = true;
             switch (pattern.RecurrenceType)
             {
                 case OlRecurrenceType.olRecursDaily: //Daily
                     if (pattern.Occurrences > maxOccurences)
                     {
                         feedback = "error olRecursDaily";
-                        flag = false;
+                        isValid = false;
                     }
                     break;
                 case OlRecurrenceType.olRecursWeekly: //Weekly
                     if (pattern.Occurrences > maxOccurences)
                     {
                         feedback = "error olRecursWeekly";
-                        flag = false;
+                        isValid = false;
                     }
                     break;
                 case OlRecurrenceType.olRecursMonthly: //Monthly
@@ -74,7 +74,7 @@ namespace GaldeBex
                     if (pattern.Occurrences > 12)
                     {
                         feedback = "error olRecursMonthly";
-                        flag = false;
+                        isValid = false;
                     }
                     break;
                 case OlRecurrenceType.olRecursMonthNth: // MonthNth
@@ -82,16 +82,16 @@ namespace GaldeBex
                     if (pattern.Interval*pattern.Occurrences > 12)
                     {
                         feedback = "error olRecursMonthNth";
-                        flag = false;
+                        isValid = false;
                     }
                     break;
                 default:
                     feedback = "Unsupported operation: Cannot accept booking more than 52 weeks apart";
-                    flag = false;
+                    isValid = false;
                     break;
             }
 
-            return flag;
+            return isValid;
         }
 
         private static List<DateTime> GetDailyRecurrence(RecurrencePattern pattern)

@@ -166,7 +166,7 @@ namespace GaldeBex
                     }
                     // The calendar reminder appears on every switch into Calendar until the
                     // initial appointment sync is recorded or the reminder is turned off; it
-                    // closes itself after 30.
+                    // closes itself after 30 seconds.
                     if (folder.Name == "Calendar" && HdxAddInConfig.CalendarReminderOn && !HdxAddInConfig.InitAppointmentSynchronized)
                     {
                         MessageBoxTimeout alert = new MessageBoxTimeout("You can upload your existing appointments to MilaNix by selecting them and pick a matter and " +
