@@ -156,7 +156,7 @@ namespace GaldeBex
             this.btnCancel.Visible = false;
             this.Refresh();
             System.Threading.Thread.Sleep(1000);
-            // Close the form window
+            // Hide the form window
             this.Hide();
         }
 
@@ -195,7 +195,7 @@ namespace GaldeBex
             // The handler acts only while the button still reads "Cancel". CancelAsync just raises
             // the worker's cancellation request, so the form closes and is disposed here without
             // waiting for the worker.
-            if ((string)btnCancel.Text == "Cancel")
+            if (btnCancel.Text == "Cancel")
             {
                 this.lblProgress.Text = "You cancelled the sync operation";
                 if (this.syncWorker.IsBusy)
@@ -266,7 +266,7 @@ namespace GaldeBex
                 // keeps whatever value it had, and the caller clears it to null after each page.
                 if (_totalContact > 0)
                 {
-                    _contactList = new Hashtable((int)(_totalContact));
+                    _contactList = new Hashtable(_totalContact);
                 }
                // SyncWorker_SyncData spins on this flag. The finally block clears it even when
                // building items fails, so the loop cannot hang on an exception.
@@ -292,7 +292,7 @@ namespace GaldeBex
                         {
                         }
 
-                        if (find == null && find == null)
+                        if (find == null)
                         {
                             ContactItem item = (ContactItem)ThisAddIn.thisApp.CreateItem(OlItemType.olContactItem);
                             item.FirstName = first_name;
@@ -543,7 +543,7 @@ namespace GaldeBex
 
         /// <summary>
         /// Phones are routed by type into Outlook's fixed fields, each type with its own fallback
-        /// order, and extra numbers past the last fallback are dropped. For typed numbers,
+        /// order, and extra numbers past the last fallback are dropped. For typed numbers except Fax,
         /// PrimaryTelephoneNumber is set from isprimary even when no slot was free.
         /// </summary>
         private void processGetPhoneNumberResp(HdxDataBus2 databus)
@@ -952,9 +952,9 @@ namespace GaldeBex
                 // Open the application configuration.
                 System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
-                MAPIFolder contacts = (MAPIFolder)session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
+                MAPIFolder contacts = session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
                 _contactItems = contacts.Items;
-                MAPIFolder calendar = (MAPIFolder)session.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
+                MAPIFolder calendar = session.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
                 _apptItems = calendar.Items;
 
                 try
@@ -1243,9 +1243,9 @@ namespace GaldeBex
                                         continue;
                                     }
                                 }
-                                string matterGuid, matterName, evtGuid, evtTypeGuid, phoneToAdd, otherInfo;
-                                bool saveToOutlook;
-                                EsqCalendarRibbon.CheckMatterInfo(myAppt, out matterGuid, out matterName, out evtGuid, out evtTypeGuid, out phoneToAdd, out otherInfo, out saveToOutlook);
+                                string matterGuid, matterName, evtGuid, evtTypeGuid, billable, repeatIds;
+                                bool synced;
+                                EsqCalendarRibbon.CheckMatterInfo(myAppt, out matterGuid, out matterName, out evtGuid, out evtTypeGuid, out billable, out repeatIds, out synced);
 
                                 // For meetings received from someone else, only this staff member
                                 // is added as an attendee to the existing server event and the

@@ -434,18 +434,18 @@ namespace GaldeBex
                             string brimeviaMatterLabel;
                             string eventGuid;
                             string eventTypeGuid;
-                            string matterGuid;
-                            string matterLabel;
-                            bool billableEvent;
+                            string billable;
+                            string repeatIds;
+                            bool synced;
                             EsqCalendarRibbon.CheckMatterInfo(
                                 currentItem,
                                 out brimeviaMatterGuid,
                                 out brimeviaMatterLabel,
                                 out eventGuid,
                                 out eventTypeGuid,
-                                out matterGuid,
-                                out matterLabel,
-                                out billableEvent
+                                out billable,
+                                out repeatIds,
+                                out synced
                             );
                             if ((currentItem.MeetingStatus == OlMeetingStatus.olMeetingReceived) &&
                                 !ThisAddIn.thisApp.Session.CurrentUser.Name.Equals(currentItem.Organizer)
@@ -566,10 +566,10 @@ namespace GaldeBex
 
         private void RefreshInitScreen()
         {
-            string msg1 = "Total contacts will be synchronized: " + (_totalBrimeviaContact + _totalOutlookContact).ToString();
-            string msg2 = "Total appointments will be synchronized: " + (_totalBrimeviaAppt + _totalOutlookAppt).ToString();
-            lblAppt.Text = msg2;
-            lblContact.Text = msg1;
+            string contactText = "Total contacts will be synchronized: " + (_totalBrimeviaContact + _totalOutlookContact).ToString();
+            string calendarText = "Total appointments will be synchronized: " + (_totalBrimeviaAppt + _totalOutlookAppt).ToString();
+            lblAppt.Text = calendarText;
+            lblContact.Text = contactText;
             lblProgress.Text = "Progress";
             pbDownloadStatus.Visible = true;
             btnCancel.Visible = true;
@@ -579,40 +579,40 @@ namespace GaldeBex
 
         private void syncWorker_SyncCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            string msg1 = "";
-            string msg2 = "";
+            string contactText = "";
+            string calendarText = "";
             try
             {
                 if (_skipped > 0)
                 {
-                    msg1 = _skipped.ToString() + " contacts skipped.\n" + (_totalBrimeviaContact + _totalOutlookContact - _skipped).ToString() + " contacts synchronized.";
+                    contactText = _skipped.ToString() + " contacts skipped.\n" + (_totalBrimeviaContact + _totalOutlookContact - _skipped).ToString() + " contacts synchronized.";
                 }
                 else if ((_totalBrimeviaContact + _totalOutlookContact) >= 0)
                 {
-                    msg1 = (_totalBrimeviaContact + _totalOutlookContact).ToString() + " contacts synchronized.";
+                    contactText = (_totalBrimeviaContact + _totalOutlookContact).ToString() + " contacts synchronized.";
                 }
                 if ((_totalBrimeviaAppt + _totalOutlookAppt) >= 0)
                 {
-                    msg2 = (_totalBrimeviaAppt + _totalOutlookAppt).ToString() + " appointments synchronized.";
+                    calendarText = (_totalBrimeviaAppt + _totalOutlookAppt).ToString() + " appointments synchronized.";
                 }
 
                 if (lblContact.InvokeRequired)
                 {
                     SetContactTextCallback d = new SetContactTextCallback(SetContactText);
-                    this.Invoke(d, new object[] { msg1 });
+                    this.Invoke(d, new object[] { contactText });
                 }
                 else
                 {
-                    this.lblContact.Text = msg1;
+                    this.lblContact.Text = contactText;
                 }
                 if (lblAppt.InvokeRequired)
                 {
                     SetCalendarTextCallback d = new SetCalendarTextCallback(SetCalendarText);
-                    this.Invoke(d, new object[] { msg2 });
+                    this.Invoke(d, new object[] { calendarText });
                 }
                 else
                 {
-                    this.lblAppt.Text = msg2;
+                    this.lblAppt.Text = calendarText;
                 }
 
                 if (this.InvokeRequired)
@@ -763,7 +763,7 @@ namespace GaldeBex
             Hashtable[] data = databus.HdxRecordSet;
             if (data.Length > 0)
             {
-                _contactList = new Hashtable(data.Length); ;
+                _contactList = new Hashtable(data.Length);
             }
             _waitFlag = true;
             try
@@ -1474,7 +1474,7 @@ namespace GaldeBex
             }
             if (data.Length > 0)
             {
-                _eventList = new Hashtable(data.Length); ;
+                _eventList = new Hashtable(data.Length);
             }
             try
             {
