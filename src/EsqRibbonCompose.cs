@@ -546,7 +546,7 @@ namespace GaldeBex
                         attachments += ("," + hdxName);
                 }
 
-                UploadSentEmail(emailMessageId, fromEmail, toEmail, ccEmail, bccEmail, emailDate, emailSubject, (string)emailHtmlBodyPlusSignature, attachments);
+                UploadSentEmail(emailMessageId, fromEmail, toEmail, ccEmail, bccEmail, emailDate, emailSubject, emailHtmlBodyPlusSignature, attachments);
 
 
                 // A time event is sent when composing is billed by configuration or when a
@@ -865,11 +865,11 @@ namespace GaldeBex
             string selectedTemplate = cbTemplateList.Text;
             string selectedTemplateGuid = "";
             // Templates are matched by label, ignoring case. The key found is the template GUID.
-            foreach (string site in ThisAddIn.GetTemplateList().Keys)
+            foreach (string templateGuid in ThisAddIn.GetTemplateList().Keys)
             {
-                if (String.Compare((string)ThisAddIn.GetTemplateList()[site], selectedTemplate, true) == 0)
+                if (String.Compare((string)ThisAddIn.GetTemplateList()[templateGuid], selectedTemplate, true) == 0)
                 {
-                    selectedTemplateGuid = site;
+                    selectedTemplateGuid = templateGuid;
                     break;
                 }
             }

@@ -161,8 +161,8 @@ namespace GaldeBex
             try
             {
                 // The item is queued for moving only when a destination was chosen, its folder
-                // name differs from the original, and AutoMove is on. Otherwise the references are
-                // cleared.
+                // name differs from the original, and AutoMove is on. Without such a destination
+                // the references are cleared.
                 if (_destFolder != null && (_destFolder.Name != _origFolder.Name))
                 {
                     MailItemExt mailExt = new MailItemExt(_currentMailItem,_destFolder);
@@ -320,7 +320,7 @@ namespace GaldeBex
             CurrentMailItem.UserProperties["BrimeviaInboxGUID"].Value = _inboxGUID;
 
             CurrentMailItem.UserProperties.Add("Time?", OlUserPropertyType.olYesNo, true, System.Reflection.Missing.Value);
-            // Time? is set only when an event id exists, which marks whether reading time was
+            // Time? is true only when an event id exists, which marks whether reading time was
             // billed.
             if (_eventGUID != null)
             {
@@ -392,7 +392,7 @@ namespace GaldeBex
             {
                 _matterList.Add(k, ThisAddIn.MatterList[k]);
 
-                RibbonDropDownItem newItem = (RibbonDropDownItem)Globals.Factory.GetRibbonFactory().CreateRibbonDropDownItem();
+                RibbonDropDownItem newItem = Globals.Factory.GetRibbonFactory().CreateRibbonDropDownItem();
                 newItem.Label = k;
                 newItem.Tag = ThisAddIn.MatterList[k];
                 cmbMatter.Items.Add(newItem);
@@ -600,9 +600,9 @@ namespace GaldeBex
                 attachments = "";
                 for (int i = 0; i < localFiles.Count; i++)
                 {
-                    // With no '.' in the name, found is -1 and ext becomes the whole name.
-                    int found = ((string)localFiles[i]).LastIndexOf(".");
-                    string ext = ((string)localFiles[i]).Substring(found + 1);
+                    // With no '.' in the name, lastDotIndex is -1 and ext becomes the whole name.
+                    int lastDotIndex = ((string)localFiles[i]).LastIndexOf(".");
+                    string ext = ((string)localFiles[i]).Substring(lastDotIndex + 1);
 
                     // The server-side name adds a millisecond timestamp before the extension. For
                     // example, "report.pdf" becomes "report.pdf~123~.pdf" when the time value is
@@ -733,8 +733,8 @@ namespace GaldeBex
                     btnLink.Image = Properties.Resources.link1;
 
                     // After unlinking, the destination becomes the default Inbox.
-                    Outlook.NameSpace on = ThisAddIn.thisApp.GetNamespace("MAPI");
-                    _destFolder = on.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
+                    Outlook.NameSpace mapiNamespace = ThisAddIn.thisApp.GetNamespace("MAPI");
+                    _destFolder = mapiNamespace.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
                 };
             }
             catch (System.Exception ex)
@@ -748,9 +748,9 @@ namespace GaldeBex
             string msgId = item.EntryID;
             string matGuid;
             string eventGuid;
-            string inboxGuid2;
+            string storedInboxGuid;
 
-            EsqRibbonRead.CheckMatterInfo(item, out matGuid, out eventGuid, out inboxGuid2);
+            EsqRibbonRead.CheckMatterInfo(item, out matGuid, out eventGuid, out storedInboxGuid);
 
 
             HdxDataBus2 db = new HdxDataBus2();
@@ -798,15 +798,15 @@ namespace GaldeBex
         {
             filename = Utils.ParseFilename(filename);
 
-            HdxFile truffle = new HdxFile();
+            HdxFile hdxFile = new HdxFile();
 
-            truffle.FullPath = fullPath;
-            truffle.Filename = filename;
-            truffle.StaffGuid = HdxAddInConfig.StaffGUID;
-            truffle.HdxFilename = hdxName;
+            hdxFile.FullPath = fullPath;
+            hdxFile.Filename = filename;
+            hdxFile.StaffGuid = HdxAddInConfig.StaffGUID;
+            hdxFile.HdxFilename = hdxName;
 
             FileUpload up = new FileUpload();
-            up.SelectedFile = truffle;
+            up.SelectedFile = hdxFile;
             up.IsNewFile = true;
             up.IsEmailAttachment = true;
             up.LinkTableName = "mat";
@@ -844,7 +844,7 @@ namespace GaldeBex
             {
                 string encodedBody = Utils.EncodeTo64(body);
 
-                string idList = "";
+                string bodyFields = "";
                 int start = -1;
                 // The Base64 body is sent in slices of 32500 characters as fields email_body1 to
                 // email_body16, so at most 520000 characters reach the service. For a
@@ -860,11 +860,11 @@ namespace GaldeBex
                     if (end > encodedBody.Length)
                     {
                         end = encodedBody.Length;
-                        idList += ";esq.inbox.email_body" + i.ToString() + "=" + encodedBody.Substring(start + 1, end - (start + 1));
+                        bodyFields += ";esq.inbox.email_body" + i.ToString() + "=" + encodedBody.Substring(start + 1, end - (start + 1));
                         break;
                     }
 
-                    idList += ";esq.inbox.email_body" + i.ToString() + "=" + encodedBody.Substring(start + 1, 32500);
+                    bodyFields += ";esq.inbox.email_body" + i.ToString() + "=" + encodedBody.Substring(start + 1, 32500);
                     start = start + 32500;
                 }
 
@@ -881,7 +881,7 @@ namespace GaldeBex
                     Utils.GetTimeInMilseconds(System.DateTime.Now).ToString() + ";esq.inbox.attachments=" + attachments + ";esq.inbox.email_subject =" +
                     subject + ";esq.inbox.email_read=Y" + ";esq.inbox.usr_email_guid= " + HdxAddInConfig.StaffEmailGUID + ";esq.inbox.email_bcc=" +
                     bcc + ";esq.inbox.email_hash=" + Utils.GetTimeInMilseconds(System.DateTime.Now).ToString() + ";esq.inbox.email_to=" +
-                    to + ";esq.inbox.email_cc=" + cc + idList + ";esq.inbox.inbox_name =INBOX",
+                    to + ";esq.inbox.email_cc=" + cc + bodyFields + ";esq.inbox.inbox_name =INBOX",
                     "esq.inbox.guid",
                     db.CallbackMethod, HdxAddInConfig.DebugFlag);
 
@@ -942,7 +942,7 @@ namespace GaldeBex
             // now.
             if (!_isReading)
             {
-                sendTime = (DateTime)(_currentMailItem.ReceivedTime);
+                sendTime = _currentMailItem.ReceivedTime;
             }
             HdxDataBus2 db = new HdxDataBus2();
 
