@@ -397,14 +397,14 @@ namespace GaldeBex
 
         private void cbDocSubTypeList_SelectedIndexChanged(object sender, EventArgs e)
         {
-            String selectedTypeName = (String)cbDocSubTypeList.SelectedItem;
+            String selectedSubTypeName = (String)cbDocSubTypeList.SelectedItem;
             // As with types, the placeholder leaves the subtype filter empty.
             _selectedDocSubType = "";
-            foreach (string typeGuid in HdxAddInConfig.DocumentSubTypeList.Keys)
+            foreach (string subTypeGuid in HdxAddInConfig.DocumentSubTypeList.Keys)
             {
-                if (string.Compare((String)HdxAddInConfig.DocumentSubTypeList[typeGuid], selectedTypeName, true) == 0)
+                if (string.Compare((String)HdxAddInConfig.DocumentSubTypeList[subTypeGuid], selectedSubTypeName, true) == 0)
                 {
-                    _selectedDocSubType = typeGuid;
+                    _selectedDocSubType = subTypeGuid;
                     // The file list is cleared so the next focus reloads it with the new subtype.
                     cmbFileList.Items.Clear();
                     lblVersion.Visible = false;
@@ -471,7 +471,7 @@ namespace GaldeBex
                 else
                 {
                     // The name already carries the "~." marker, so only the part after the first
-                    // tilde becomes the local name.
+                    // tilde, up to the next one, becomes the local name.
                     String[] tokens = SelectedFile.HdxFilename.Split('~');
                     if (tokens.Count() > 1)
                     {

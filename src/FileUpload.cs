@@ -108,8 +108,8 @@ namespace GaldeBex
             if (IsNewFile && !IsEmailAttachment)
             {
                 // Fields are joined by "~" in a fixed order and end with "~" plus the extension,
-                // such as "HDX~report.pdf~1000~...~.pdf". IsPrivate is a bool, so it appears as
-                // "True" or "False".
+                // such as "HDX~report.pdf~1000~...~.pdf". IsPrivate is a string and is copied
+                // unchanged.
                 SelectedFile.HdxFilename = HDX_PREFIX + seperate + SelectedFile.Filename + seperate + SelectedFile.LastUpdateTimestamp.ToString() + seperate + HdxConnectionParams.HdxProfileId + seperate +
                 SelectedFile.IsPrivate + seperate + LinkGuid + seperate + LinkTableName + seperate + SelectedFile.StaffGuid + seperate + FileExt;
             }
@@ -254,7 +254,7 @@ namespace GaldeBex
             try
             {
                 webResponse = webRequest.GetResponse();
-                StreamReader stream2 = new StreamReader(webResponse.GetResponseStream());
+                StreamReader responseReader = new StreamReader(webResponse.GetResponseStream());
             }
             catch (Exception)
             {

@@ -29,7 +29,7 @@ namespace GaldeBex
         protected override object GetElementKey(ConfigurationElement element)
         {
             // Entries are keyed by matter ID, so BaseAdd of an element whose MatterGuid matches an
-            // existing one replaces that entry rather than adding a second.
+            // existing one throws (unless the two are equal) rather than adding a second.
             return ((FolderElement)element).MatterGuid;
         }
 

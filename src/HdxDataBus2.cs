@@ -221,8 +221,8 @@ namespace GaldeBex
         }
         /// <summary>
         /// Rotates the first four characters to the end, then swaps the first two with the next
-        /// four. For "ABCDEFGH" this gives "EFGHCDABGH" minus overlap: "EFGH" + "AB" becomes
-        /// "GHEFABCD"... Input shorter than six characters throws.
+        /// four. For "ABCDEFGH" this gives "EFGHABCD", then "GHABEFCD". Input shorter than six
+        /// characters throws.
         /// </summary>
         private string generateKey(string src)
         {
@@ -300,7 +300,7 @@ namespace GaldeBex
 
             if (_hdxDebug)
             {
-                string vq = "\nDATABUS::" + "----- executed in " + elapsedtime + "ms" + " RAWRSP::\n" +
+                string debugText = "\nDATABUS::" + "----- executed in " + elapsedtime + "ms" + " RAWRSP::\n" +
                     "  RAWRSP:RAW\n" + respString + " RAWRSP::END\n" +
                     "  DATAFMT: " + dataFormat +
                     "  DATATYPE: " + dataType +

@@ -58,9 +58,9 @@ namespace GaldeBex
             get
             {
                 // Returns the text between the third and fourth "~" in HdxFilename, so
-                // "a~b~c~Staff~d" gives "Staff". With fewer than four separators or a null name it
-                // throws.
-                int pos1 = _hdxFilename.IndexOf("~", (int)(0));
+                // "a~b~c~Staff~d" gives "Staff". With one, three or no separators, or a null name, it
+                // throws; with exactly two it returns the text before the first.
+                int pos1 = _hdxFilename.IndexOf("~", 0);
                 int pos2 = _hdxFilename.IndexOf("~", pos1 + 1);
                 int pos3 = _hdxFilename.IndexOf("~", pos2 + 1);
                 int pos4 = _hdxFilename.IndexOf("~", pos3 + 1);

@@ -63,18 +63,18 @@ namespace GaldeBex
         /// </summary>
         private void ckReminder_CheckedChanged(object sender, EventArgs e)
         {
-            bool value2;
+            bool reminderOn;
             if (ckReminder.Checked)
             {
-                value2 = false;
+                reminderOn = false;
             }
             else
             {
-                value2 = true;
+                reminderOn = true;
             }
             if (_type == ReminderType.Calendar)
             {
-                HdxAddInConfig.CalendarReminderOn = value2;
+                HdxAddInConfig.CalendarReminderOn = reminderOn;
                 Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 if (HdxAddInConfig.CalendarReminderOn)
                 {
@@ -91,7 +91,7 @@ namespace GaldeBex
             }
             else if (_type == ReminderType.Default)
             {
-                HdxAddInConfig.CategoryReminderOn = value2;
+                HdxAddInConfig.CategoryReminderOn = reminderOn;
                 Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 if (HdxAddInConfig.CategoryReminderOn)
                 {
@@ -106,7 +106,7 @@ namespace GaldeBex
             }
             else if (_type == ReminderType.Contact)
             {
-                HdxAddInConfig.ContactReminderOn = value2;
+                HdxAddInConfig.ContactReminderOn = reminderOn;
                 Configuration configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 if (HdxAddInConfig.ContactReminderOn)
                 {
