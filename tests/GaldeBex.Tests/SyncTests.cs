@@ -259,10 +259,6 @@ namespace GaldeBex.Tests
             }
         }
 
-        /// <summary>
-        /// Starts a sync and holds its worker in the folder's ItemAdd (raised on the worker thread as
-        /// it saves the first item from the server) while the user acts; then lets it run to its end.
-        /// </summary>
         /// <summary>A server contact (10) and a server event (20) two days ago, for the initial sync.</summary>
         private static void AddServerContactAndEvent(AddInSession s)
         {
@@ -272,6 +268,10 @@ namespace GaldeBex.Tests
                     + Utils.GetTimeInMilseconds(DateTime.Now.AddDays(-2)) + ", 3600000);");
         }
 
+        /// <summary>
+        /// Starts a sync and holds its worker in the folder's ItemAdd (raised on the worker thread as
+        /// it saves the first item from the server) while the user acts; then lets it run to its end.
+        /// </summary>
         private static void WhileWorkerHeld(Outlook.MAPIFolder folder, Action start, Func<Form> form, Action act)
         {
             ManualResetEventSlim reached = new ManualResetEventSlim(), go = new ManualResetEventSlim();
